@@ -170,3 +170,53 @@ public sealed class AgentUnauthorizedException : Exception
 {
     public AgentUnauthorizedException() : base("Jeton geçersiz veya ajan devre dışı.") { }
 }
+
+/// <summary>Panelde şubeye tanımlı fiş yazıcısı.</summary>
+public sealed class PrinterDto
+{
+    /// <summary>Baskı işleri yazıcıyı bu numarayla gösterir.</summary>
+    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [System.Text.Json.Serialization.JsonPropertyName("role")]
+    public string? Role { get; set; }
+
+    /// <summary>"network" ya da sistem yazıcısı.</summary>
+    [System.Text.Json.Serialization.JsonPropertyName("connection")]
+    public string Connection { get; set; } = "";
+
+    [System.Text.Json.Serialization.JsonPropertyName("target")]
+    public string Target { get; set; } = "";
+
+    [System.Text.Json.Serialization.JsonPropertyName("port")]
+    public int Port { get; set; }
+}
+
+/// <summary>Panelin ajana bildirdiği işletme, şube ve ajan adı.</summary>
+public sealed class AgentInfoDto
+{
+    [System.Text.Json.Serialization.JsonPropertyName("tenant")]
+    public string? Tenant { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("tenant_id")]
+    public int? TenantId { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("branch")]
+    public string? Branch { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    public string? Name { get; set; }
+}
+
+/// <summary>Girişte seçilecek şube.</summary>
+public sealed class SubeDto
+{
+    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    public int Id { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+}
