@@ -6,11 +6,50 @@ namespace Solralia.Restoran.Agent;
 
 /// <summary>
 /// Merkez panelle (Laravel) konuşan istemci. Hatalar ajanı düşürmez: giriş hatası metin olarak,
-/// çalışma döngüsündeki hata istisna olarak döner.
+/// çalışma döngüsündeki hata istisna olarak döner (401 → <see cref="AgentUnauthorizedException"/>).
 /// </summary>
-public static class ApiClient
+public sealed class ApiClient
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+
+    private readonly string _baseUrl;
+    private readonly string _token;
+
+    public ApiClient(string baseUrl, string token)
+    {
+        _baseUrl = baseUrl;
+        _token = token;
+    }
+
+    /// <summary>
+    /// Jetonla merhaba: panel işletmeyi, şubeyi, ajan adını ve şubenin yazıcılarını döner. Ajan da bu
+    /// bilgisayarın sistem yazıcılarını ve durumlarını bildirir.
+    /// </summary>
+    public Task<HelloDto> HelloAsync(string version, List<string> sistemYazicilari,
+        List<Dictionary<string, object?>> durumlar, CancellationToken ct) =>
+        GonderAsync<HelloDto>(HttpMethod.Post, "/api/agent/hello",
+            new { version, system_printers = sistemYazicilari, printer_states = durumlar }, ct);
+
+    /// <summary>Bekleyen baskı işleri.</summary>
+    public async Task<List<PrintJobDto>> IslerAsync(CancellationToken ct) =>
+        (await GonderAsync<IsListesi>(HttpMethod.Get, "/api/agent/jobs", null, ct)).Jobs;
+
+    /// <summary>İşin sonucu; panel bu işi bir daha vermez.</summary>
+    public Task SonucAsync(long id, PrintResult sonuc, CancellationToken ct) =>
+        GonderAsync<JsonElement>(HttpMethod.Post, $"/api/agent/jobs/{id}/result", new { ok = sonuc.Ok, message = sonuc.Message }, ct);
+
+    private async Task<T> GonderAsync<T>(HttpMethod yontem, string yol, object? govde, CancellationToken ct)
+    {
+        using var istek = new HttpRequestMessage(yontem, _baseUrl + yol);
+        istek.Headers.Authorization = new("Bearer", _token);
+        istek.Headers.Accept.Add(new("application/json"));
+        if (govde != null) istek.Content = JsonContent.Create(govde);
+        using var yanit = await Http.SendAsync(istek, ct);
+        if (yanit.StatusCode == System.Net.HttpStatusCode.Unauthorized) throw new AgentUnauthorizedException();
+        if (!yanit.IsSuccessStatusCode)
+            throw new HttpRequestException(Mesaj(await yanit.Content.ReadAsStringAsync(ct)) ?? $"Panel {(int)yanit.StatusCode} döndü.");
+        return await yanit.Content.ReadFromJsonAsync<T>(ct) ?? throw new JsonException("Panelden boş cevap geldi.");
+    }
 
     /// <summary>
     /// Panelde e-posta ve parolayla giriş yapar; cevap jeton ve ajan bilgisi, seçilecek şubeler ya da
@@ -69,4 +108,27 @@ public static class ApiClient
         [JsonPropertyName("branches")]
         public List<SubeDto>? Branches { get; set; }
     }
+}
+
+/// <summary>Panelden gelen baskı işi: yazıcının numarası ve gönderilecek ham baytlar.</summary>
+public sealed class PrintJobDto
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("printer_id")]
+    public long PrinterId { get; set; }
+
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "";
+
+    /// <summary>JSON'da base64.</summary>
+    [JsonPropertyName("data")]
+    public byte[] Data { get; set; } = Array.Empty<byte>();
+}
+
+internal sealed class IsListesi
+{
+    [JsonPropertyName("jobs")]
+    public List<PrintJobDto> Jobs { get; set; } = new();
 }

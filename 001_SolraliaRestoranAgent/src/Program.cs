@@ -30,7 +30,7 @@ public static class Program
         }
         status.Start();
 
-        try { CalisAsync(config, state, kapat.Token).GetAwaiter().GetResult(); }
+        try { CalisAsync(config, state, surum, kapat.Token).GetAwaiter().GetResult(); }
         finally { local?.Stop(); }
         state.Log("bilgi", "Ajan kapandı.");
         return 0;
@@ -46,18 +46,76 @@ public static class Program
     }
 
     /// <summary>Her yeniden başlatma isteğinde oturumu baştan kurar; ajan kapanınca döner.</summary>
-    internal static async Task CalisAsync(AgentConfig config, AgentState state, CancellationToken kapat)
+    internal static async Task CalisAsync(AgentConfig config, AgentState state, string surum, CancellationToken kapat)
     {
         while (!kapat.IsCancellationRequested)
         {
             CancellationTokenSource oturum;
             lock (Kilit) _oturum = oturum = CancellationTokenSource.CreateLinkedTokenSource(kapat);
-            try { await OturumAsync(config, state, oturum.Token); }
+            try { await OturumAsync(config, state, surum, oturum.Token); }
             catch (OperationCanceledException) { }
             finally { lock (Kilit) { if (_oturum == oturum) _oturum = null; } oturum.Dispose(); }
         }
     }
 
-    private static Task OturumAsync(AgentConfig config, AgentState state, CancellationToken ct) =>
-        Task.Delay(Timeout.Infinite, ct);
+    /// <summary>
+    /// Jeton varken panelle çalışma döngüsü: merhaba, sonra poll_seconds'ta bir bekleyen işler. Jeton
+    /// geçersizse yeni jeton kaydedilene (RequestRestart) kadar bekler; panele ulaşılamazsa bir
+    /// sonraki turda yeniden dener.
+    /// </summary>
+    private static async Task OturumAsync(AgentConfig config, AgentState state, string surum, CancellationToken ct)
+    {
+        if (!config.IsConfigured)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            return;
+        }
+
+        var api = new ApiClient(config.BaseUrl, config.Token);
+        var merhaba = false;
+        while (true)
+        {
+            try
+            {
+                if (!merhaba)
+                {
+                    var yazicilar = SistemYazicilari.Listele();
+                    state.MarkConnected(await api.HelloAsync(surum, yazicilar, SistemYazicilari.Durumlar(yazicilar), ct));
+                    merhaba = true;
+                }
+                foreach (var job in await api.IslerAsync(ct))
+                    await api.SonucAsync(job.Id, Bas(job, state), ct);
+                state.MarkPolled();
+            }
+            catch (AgentUnauthorizedException)
+            {
+                state.MarkUnauthorized();
+                await Task.Delay(Timeout.Infinite, ct);
+            }
+            catch (Exception e) when (!ct.IsCancellationRequested
+                && e is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+            {
+                state.MarkDisconnected($"Panele ulaşılamadı: {e.Message}");
+                merhaba = false;
+            }
+            await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, config.PollSeconds)), ct);
+        }
+    }
+
+    /// <summary>İşi panelin bildirdiği yazıcıya gönderir ve sonucu durum sayfasına işler.</summary>
+    private static PrintResult Bas(PrintJobDto job, AgentState state)
+    {
+        var yazici = state.Printers.FirstOrDefault(p => p.Id == job.PrinterId);
+        if (yazici is null)
+        {
+            var yok = PrintResult.Fail($"Yazıcı bu şubede tanımlı değil (#{job.PrinterId})");
+            state.MarkFailed($"#{job.PrinterId}", job.Type, yok.Message);
+            return yok;
+        }
+
+        var sonuc = RawPrinter.Send(job.Data, new PrinterTarget(yazici.Connection, yazici.Target, yazici.Port, yazici.Name));
+        if (sonuc.Ok) state.MarkPrinted(yazici.Name, job.Type);
+        else state.MarkFailed(yazici.Name, job.Type, sonuc.Message);
+        return sonuc;
+    }
 }

@@ -93,4 +93,92 @@ if ($yol === '/api/agent/connect' && $yontem === 'POST') {
     cevap(200, ['token' => $ajan['token'], 'agent' => ajanBilgisi($ajan)]);
 }
 
+// ---- Ajanın çalışma uçları: Bearer jetonla ----
+if (str_starts_with($yol, '/api/agent/')) {
+    $jeton = preg_match('/^Bearer\s+(\S+)$/', $_SERVER['HTTP_AUTHORIZATION'] ?? '', $m) ? $m[1] : '';
+    $ajan = depo(function (&$d) use ($jeton) {
+        foreach ($d['ajanlar'] as $a) {
+            if ($jeton !== '' && hash_equals($a['token'], $jeton) && !$a['iptal']) return $a;
+        }
+        return null;
+    });
+    if ($ajan === null) cevap(401, ['message' => 'Unauthenticated.']);
+
+    if ($yol === '/api/agent/hello' && $yontem === 'POST') {
+        $g = govde();
+        depo(function (&$d) use ($jeton, $g) {
+            foreach ($d['ajanlar'] as &$a) {
+                if ($a['token'] === $jeton) {
+                    $a['surum'] = $g['version'] ?? $a['surum'];
+                    $a['sistem_yazicilari'] = $g['system_printers'] ?? [];
+                    $a['yazici_durumlari'] = $g['printer_states'] ?? [];
+                }
+            }
+        });
+        cevap(200, ['agent' => ajanBilgisi($ajan), 'printers' => sube($ajan['sube_id'])['yazicilar'] ?? []]);
+    }
+
+    if ($yol === '/api/agent/jobs' && $yontem === 'GET') {
+        $isler = depo(fn(&$d) => array_values(array_filter($d['isler'], fn($i) => $i['sube_id'] === $ajan['sube_id'] && $i['durum'] === 'bekliyor')));
+        cevap(200, ['jobs' => array_map(fn($i) => ['id' => $i['id'], 'printer_id' => $i['printer_id'], 'type' => $i['type'], 'data' => $i['data']], $isler)]);
+    }
+
+    if (preg_match('#^/api/agent/jobs/(\d+)/result$#', $yol, $m) && $yontem === 'POST') {
+        $g = govde();
+        $bulundu = depo(function (&$d) use ($m, $g, $ajan) {
+            foreach ($d['isler'] as &$i) {
+                if ($i['id'] === (int) $m[1] && $i['sube_id'] === $ajan['sube_id']) {
+                    $i['durum'] = !empty($g['ok']) ? 'basildi' : 'hata';
+                    $i['mesaj'] = $g['message'] ?? null;
+                    return true;
+                }
+            }
+            return false;
+        });
+        cevap($bulundu ? 200 : 404, ['ok' => $bulundu]);
+    }
+}
+
+// ---- Panelde bir kişinin yaptıkları (yer tutucunun kendi uçları) ----
+if ($yol === '/_panel/print' && $yontem === 'POST') {
+    $g = govde();
+    $subeId = null;
+    foreach ($veri['subeler'] as $s) {
+        foreach ($s['yazicilar'] as $y) {
+            if ($y['id'] === ($g['printer_id'] ?? null)) $subeId = $s['id'];
+        }
+    }
+    if ($subeId === null) cevap(422, ['message' => 'Yazıcı bulunamadı.']);
+    $id = depo(function (&$d) use ($g, $subeId) {
+        $id = ++$d['sira'];
+        $d['isler'][] = [
+            'id' => $id, 'sube_id' => $subeId, 'printer_id' => $g['printer_id'], 'type' => $g['type'] ?? 'fis',
+            'data' => $g['data'] ?? base64_encode((string) ($g['text'] ?? '')), 'durum' => 'bekliyor', 'mesaj' => null,
+        ];
+        return $id;
+    });
+    cevap(201, ['id' => $id]);
+}
+
+if ($yol === '/_panel/jobs' && $yontem === 'GET') {
+    cevap(200, ['jobs' => depo(fn(&$d) => $d['isler'])]);
+}
+
+if ($yol === '/_panel/agents' && $yontem === 'GET') {
+    cevap(200, ['agents' => depo(fn(&$d) => array_map(fn($a) => array_diff_key($a, ['token' => 0]), $d['ajanlar']))]);
+}
+
+/** Jetonu (verilmezse tüm jetonları) geçersiz kılar. */
+if ($yol === '/_panel/revoke' && $yontem === 'POST') {
+    $g = govde();
+    $adet = depo(function (&$d) use ($g) {
+        $n = 0;
+        foreach ($d['ajanlar'] as &$a) {
+            if (!isset($g['token']) || $a['token'] === $g['token']) { $a['iptal'] = true; $n++; }
+        }
+        return $n;
+    });
+    cevap(200, ['revoked' => $adet]);
+}
+
 cevap(404, ['message' => 'Bulunamadı.']);
