@@ -73,7 +73,7 @@ public sealed class OkcKopru
         var basSonuc = komut.Komut == "satis" ? "hata" : "bilinmiyor";
 
         var psi = _config.Simulator
-            ? new ProcessStartInfo(Environment.ProcessPath ?? "RestoranAjan", SimulatorArg)
+            ? new ProcessStartInfo(Environment.ProcessPath ?? "RestoranAjan") { ArgumentList = { SimulatorArg } }
             : new ProcessStartInfo(Yol(marka));
 
         var anahtar = KasaAnahtari(kasa);
