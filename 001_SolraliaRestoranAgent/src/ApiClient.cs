@@ -26,9 +26,17 @@ public sealed class ApiClient
     /// bilgisayarın sistem yazıcılarını ve durumlarını bildirir.
     /// </summary>
     public Task<HelloDto> HelloAsync(string version, List<string> sistemYazicilari,
-        List<Dictionary<string, object?>> durumlar, CancellationToken ct) =>
+        List<Dictionary<string, object?>> durumlar, List<Dictionary<string, string>>? yazarKasalar, CancellationToken ct) =>
         GonderAsync<HelloDto>(HttpMethod.Post, "/api/agent/hello",
-            new { version, system_printers = sistemYazicilari, printer_states = durumlar }, ct);
+            new { version, system_printers = sistemYazicilari, printer_states = durumlar, okc = yazarKasalar }, ct);
+
+    /// <summary>Bekleyen ÖKC satışları ve komutları.</summary>
+    public Task<OkcListesi> OkcIsleriAsync(CancellationToken ct) =>
+        GonderAsync<OkcListesi>(HttpMethod.Get, "/api/agent/okc", null, ct);
+
+    /// <summary>ÖKC işinin sonucu; tur "isler" (satış) ya da "komutlar".</summary>
+    public Task OkcSonucAsync(string tur, long id, OkcSonuc sonuc, CancellationToken ct) =>
+        GonderAsync<JsonElement>(HttpMethod.Post, $"/api/agent/okc/{tur}/{id}/sonuc", sonuc, ct);
 
     /// <summary>Bekleyen baskı işleri.</summary>
     public async Task<List<PrintJobDto>> IslerAsync(CancellationToken ct) =>
@@ -131,4 +139,13 @@ internal sealed class IsListesi
 {
     [JsonPropertyName("jobs")]
     public List<PrintJobDto> Jobs { get; set; } = new();
+}
+
+public sealed class OkcListesi
+{
+    [JsonPropertyName("isler")]
+    public List<OkcIsDto> Isler { get; set; } = new();
+
+    [JsonPropertyName("komutlar")]
+    public List<OkcKomutDto> Komutlar { get; set; } = new();
 }

@@ -72,6 +72,9 @@ public static class Program
         }
 
         var api = new ApiClient(config.BaseUrl, config.Token);
+        var okc = config.Okc.Enabled ? new OkcKopru(config.Okc) : null;
+        // Panel, ajanın sürebildiği yazar kasaları ve her birinin açıklamasını görür.
+        var kasalar = okc?.Markalar().Select(m => new Dictionary<string, string> { ["marka"] = m, ["aciklama"] = okc.Aciklama(m) }).ToList();
         var merhaba = false;
         while (true)
         {
@@ -80,11 +83,12 @@ public static class Program
                 if (!merhaba)
                 {
                     var yazicilar = SistemYazicilari.Listele();
-                    state.MarkConnected(await api.HelloAsync(surum, yazicilar, SistemYazicilari.Durumlar(yazicilar), ct));
+                    state.MarkConnected(await api.HelloAsync(surum, yazicilar, SistemYazicilari.Durumlar(yazicilar), kasalar, ct));
                     merhaba = true;
                 }
                 foreach (var job in await api.IslerAsync(ct))
                     await api.SonucAsync(job.Id, Bas(job, state), ct);
+                if (okc != null) await OkcIsleriAsync(api, okc, state, ct);
                 state.MarkPolled();
             }
             catch (AgentUnauthorizedException)
@@ -101,6 +105,38 @@ public static class Program
             await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, config.PollSeconds)), ct);
         }
     }
+
+    /// <summary>
+    /// Panelin ÖKC satışlarını ve komutlarını işin markası ve kasasıyla köprüden geçirir; sonucu
+    /// panele bildirir ve durum sayfasının "Yazar kasa" kartına işler.
+    /// </summary>
+    private static async Task OkcIsleriAsync(ApiClient api, OkcKopru okc, AgentState state, CancellationToken ct)
+    {
+        var liste = await api.OkcIsleriAsync(ct);
+        foreach (var job in liste.Isler)
+        {
+            var sonuc = await okc.SatisAsync(job, ct);
+            await api.OkcSonucAsync("isler", job.Id, sonuc, ct);
+            state.MarkOkc($"Satış {job.Referans}: {Ozet(sonuc)}", sonuc.Hata);
+        }
+        foreach (var k in liste.Komutlar)
+        {
+            var sonuc = k.Tur switch
+            {
+                "sonuc-sor" => await okc.SonucSorAsync(k.Marka, k.Kasa, k.Referans, ct),
+                "hazirla" => await okc.HazirlaAsync(k.Marka, k.Kasa ?? "", ct),
+                "x" or "z" => await okc.RaporAsync(k.Marka, k.Kasa ?? "", k.Tur, ct),
+                "kur" or "esle" or "durum" => await okc.KurulumAsync(k.Marka, k.Kasa ?? "", k.Tur, k.Kurulum ?? new(), ct),
+                "gunluk" => await okc.GunlukAsync(k.Marka, k.Kasa ?? "", ct),
+                _ => OkcSonuc.Bilinmiyor($"Tanınmayan ÖKC komutu: {k.Tur}"),
+            };
+            await api.OkcSonucAsync("komutlar", k.Id, sonuc, ct);
+            state.MarkOkc($"{k.Tur} {k.Referans}".TrimEnd() + $": {Ozet(sonuc)}", sonuc.Hata);
+        }
+    }
+
+    private static string Ozet(OkcSonuc s) =>
+        s.FisNo is null ? s.Durum : $"{s.Durum} (fiş {s.FisNo}, Z {s.ZNo})";
 
     /// <summary>İşi panelin bildirdiği yazıcıya gönderir ve sonucu durum sayfasına işler.</summary>
     private static PrintResult Bas(PrintJobDto job, AgentState state)

@@ -26,11 +26,12 @@ public class PanelDongusuTestleri
         (await o.PanelJson("/api/agent/connect", new { email = "a@b.test", password = "p", device_name = "Test PC" }))["token"]!.GetValue<string>();
 
     /// <summary>Panel ve jetonlu ajan; PATH'in başına sahte lp/lpstat konabilir.</summary>
-    private static async Task<Ortam> Bagli(int yaziciPortu, string? lp = null)
+    internal static async Task<Ortam> Bagli(int yaziciPortu, string? lp = null, JsonObject? okc = null)
     {
         var o = new Ortam();
         o.PaneliBaslat(Veri(o, yaziciPortu));
         var ayar = new JsonObject { ["token"] = await Jeton(o), ["poll_seconds"] = 1 };
+        if (okc != null) ayar["okc"] = okc;
         if (lp != null)
         {
             var bin = Directory.CreateDirectory(Path.Combine(o.Klasor, "bin")).FullName;

@@ -112,6 +112,7 @@ if (str_starts_with($yol, '/api/agent/')) {
                     $a['surum'] = $g['version'] ?? $a['surum'];
                     $a['sistem_yazicilari'] = $g['system_printers'] ?? [];
                     $a['yazici_durumlari'] = $g['printer_states'] ?? [];
+                    $a['yazar_kasalar'] = $g['okc'] ?? null;
                 }
             }
         });
@@ -137,6 +138,41 @@ if (str_starts_with($yol, '/api/agent/')) {
         });
         cevap($bulundu ? 200 : 404, ['ok' => $bulundu]);
     }
+
+    // ÖKC: şubenin (ya da şubesiz) bekleyen satışları ve komutları.
+    $bizim = fn($i) => in_array($i['branch_id'] ?? null, [null, $ajan['sube_id']], true);
+    if ($yol === '/api/agent/okc' && $yontem === 'GET') {
+        $bekleyen = depo(fn(&$d) => $d['okc']);
+        $ayikla = fn($tur) => array_values(array_map(fn($i) => array_diff_key($i, ['sonuc' => 0, 'tur_' => 0, 'branch_id' => 0]),
+            array_filter($bekleyen, fn($i) => $i['tur_'] === $tur && $i['sonuc'] === null && $bizim($i))));
+        cevap(200, ['isler' => $ayikla('isler'), 'komutlar' => $ayikla('komutlar')]);
+    }
+
+    if (preg_match('#^/api/agent/okc/(isler|komutlar)/(\d+)/sonuc$#', $yol, $m) && $yontem === 'POST') {
+        $g = govde();
+        $bulundu = depo(function (&$d) use ($m, $g, $bizim) {
+            foreach ($d['okc'] as &$i) {
+                if ($i['tur_'] === $m[1] && $i['id'] === (int) $m[2] && $bizim($i)) { $i['sonuc'] = $g; return true; }
+            }
+            return false;
+        });
+        cevap($bulundu ? 200 : 404, ['ok' => $bulundu]);
+    }
+}
+
+/** ÖKC satışı (isler) ya da komutu (komutlar) sıraya koyar; gövde ajanın aldığı alanlardır. */
+if (preg_match('#^/_panel/okc/(isler|komutlar)$#', $yol, $m) && $yontem === 'POST') {
+    $g = govde();
+    $id = depo(function (&$d) use ($g, $m) {
+        $id = ++$d['sira'];
+        $d['okc'][] = ['id' => $id, 'tur_' => $m[1], 'sonuc' => null] + $g;
+        return $id;
+    });
+    cevap(201, ['id' => $id]);
+}
+
+if ($yol === '/_panel/okc' && $yontem === 'GET') {
+    cevap(200, ['okc' => depo(fn(&$d) => $d['okc'])]);
 }
 
 // ---- Panelde bir kişinin yaptıkları (yer tutucunun kendi uçları) ----
