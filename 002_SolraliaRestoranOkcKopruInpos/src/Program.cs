@@ -18,6 +18,36 @@ namespace Solralia.Restoran.OkcKopru.Inpos
         private static readonly string[] Yonetim = { "--durum", "--dur" };
 
         /// <summary>
+        /// `--sunucu` yazar kasayı tutan süreci çalıştırır; `--durum`/`--dur` sunucuya sorar; yoksa
+        /// standart girişten bir satır komut sunucuya gider ve cevabı tek satır olarak yazılır.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            var k = Array.IndexOf(args, "--kasa");
+            if (k >= 0 && k + 1 < args.Length) Ayarlar.KasaSec(args[k + 1]);
+            Ayarlar.Devral();
+            Directory.CreateDirectory(Ayarlar.KasaKlasoru());
+            if (Array.IndexOf(args, "--sunucu") >= 0) return Sunucu.Calistir();
+
+            var yonetim = Array.Find(args, a => Array.IndexOf(Yonetim, a) >= 0);
+            var istek = yonetim != null ? Json.Yaz(new Komut { Ad = yonetim.Substring(2) }) : Console.In.ReadLine() ?? "";
+            // Satış, ayardaki satış süresi ve bağlantı süresi kadar beklenir; öbür komutlar üç dakika.
+            var sure = TimeSpan.FromMinutes(3);
+            if (Satismi(istek))
+            {
+                Ayarlar ayar;
+                try { ayar = Ayarlar.Oku(Ayarlar.Yol()); }
+                catch (Exception) { ayar = new Ayarlar(); }
+                sure = ayar.SatisSuresi + ayar.BaglantiSuresi;
+            }
+            var cevap = Sor(istek, sure) ?? Json.Yaz(_ulasildi
+                ? Sonuc.Bilinmiyor("Köprü sunucusu zamanında cevap vermedi.")
+                : Sonuc.HataOldu("Köprü sunucusuna ulaşılamadı."));
+            Console.Out.WriteLine(cevap);
+            return 0;
+        }
+
+        /// <summary>
         /// İsteği kanala yazar ve yanıtı en çok <paramref name="sure"/> kadar bekler.
         /// Bağlanılamazsa, süre dolarsa ya da kanal koparsa null döner.
         /// </summary>
@@ -55,6 +85,12 @@ namespace Solralia.Restoran.OkcKopru.Inpos
         }
 
         private static bool _ulasildi;
+
+        private static bool Satismi(string istek)
+        {
+            try { return Json.Oku<Komut>(istek)?.Ad == "satis"; }
+            catch (Exception) { return false; }
+        }
 
         /// <summary>
         /// Sunucuya bağlanır; sunucu çalışmıyorsa açar. Beş dakika içinde ya da iki

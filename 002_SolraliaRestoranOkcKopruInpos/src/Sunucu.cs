@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.Serialization;
+using System.Text;
+
+namespace Solralia.Restoran.OkcKopru.Inpos
+{
+    /// <summary>
+    /// `--sunucu`: yazar kasayı tutan uzun ömürlü süreç. Her kanal bağlantısında bir JSON komut alır,
+    /// bir Sonuc yazar ve bağlantıyı kapatır.
+    /// </summary>
+    public sealed class Sunucu
+    {
+        private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
+
+        private Ayarlar _ayar;
+        private InposYazarKasa _kasa;
+        private Gunluk _gunluk;
+
+        /// <summary>Kanalın adı; her kasa anahtarının kendi sunucusu var.</summary>
+        public static string Kanal => "SolraliaInposKopru" + (Ayarlar.KasaAnahtari != null ? "-" + Ayarlar.KasaAnahtari : "");
+
+        /// <summary>Sunucunun süreç numarası ve başlangıç zamanı (adlı mutex Mono'da süreçler arası çalışmaz).</summary>
+        private static string KimlikYolu => Path.Combine(Ayarlar.KasaKlasoru(), "inpos-kopru.sunucu");
+
+        /// <summary>Bu kasanın sunucusu çalışıyor mu: kimlik dosyasındaki süreç hâlâ aynı süreç mi.</summary>
+        public static bool Calisiyor()
+        {
+            try
+            {
+                var parca = File.ReadAllText(KimlikYolu).Split(' ');
+                using var p = Process.GetProcessById(int.Parse(parca[0]));
+                // Mono aynı sürecin başlangıç zamanını kendi içinden ve dışarıdan birkaç ms farklı okur.
+                return !p.HasExited && Math.Abs(Kimlik(p) - long.Parse(parca[1])) < TimeSpan.TicksPerSecond;
+            }
+            catch { return false; }
+        }
+
+        private static long Kimlik(Process p) => p.StartTime.ToUniversalTime().Ticks;
+
+        public static int Calistir()
+        {
+            NamedPipeServerStream kanal;
+            // Kanal açılamıyorsa aynı kasanın başka bir sunucusu çalışıyordur.
+            try { kanal = Yeni(); }
+            catch (IOException) { return 1; }
+            using (var ben = Process.GetCurrentProcess()) File.WriteAllText(KimlikYolu, $"{ben.Id} {Kimlik(ben)}");
+
+            var sunucu = new Sunucu();
+            try
+            {
+                while (kanal != null)
+                {
+                    kanal.WaitForConnection();
+                    var devam = true;
+                    try
+                    {
+                        var satir = new StreamReader(kanal, Utf8, false, 4096, true).ReadLine();
+                        Komut komut = null;
+                        try { komut = string.IsNullOrWhiteSpace(satir) ? null : Json.Oku<Komut>(satir); }
+                        catch (SerializationException) { }
+                        devam = komut?.Ad != "dur";
+                        var sonuc = devam ? sunucu.Isle(komut) : new Sonuc { Durum = "kesildi", Metin = "Köprü sunucusu durdu." };
+                        var yaz = new StreamWriter(kanal, Utf8, 4096, true);
+                        yaz.WriteLine(Json.Yaz(sonuc));
+                        yaz.Flush();
+                    }
+                    catch (IOException) { /* istemci gitti */ }
+                    kanal.Dispose();
+                    kanal = devam ? Yeni() : null;
+                }
+            }
+            finally
+            {
+                kanal?.Dispose();
+                sunucu.Birak();
+                File.Delete(KimlikYolu);
+            }
+            return 0;
+        }
+
+        private static NamedPipeServerStream Yeni() => new NamedPipeServerStream(Kanal, PipeDirection.InOut, 1);
+
+        private Sonuc Isle(Komut k)
+        {
+            try
+            {
+                switch (k?.Ad)
+                {
+                    case "satis": return k.Is == null ? Sonuc.HataOldu("Satışın bilgisi yok.") : Satis().SatisYap(k.Is);
+                    case "sonuc-sor": return Satis().SonucSor(k.Referans ?? "");
+                    case "kur":
+                        Birak();
+                        return Kurulum.Kur(k.Kurulum ?? new Dictionary<string, string>());
+                    case "esle":
+                        Birak();
+                        return Kurulum.Esle(() => Dene(() =>
+                        {
+                            Kasa().Baglan(_ayar.BaglantiSuresi);
+                            return new Sonuc { Durum = "kesildi", Metin = "Yazar kasa bu bilgisayara bağlandı." };
+                        }));
+                    case "durum": return Durum();
+                    case "hazirla":
+                        return Dene(() =>
+                        {
+                            Kasa().Baglan(_ayar.BaglantiSuresi);
+                            return Sonuc.Yok();
+                        });
+                    default: return Sonuc.Bilinmiyor("Tanınmayan komut.");
+                }
+            }
+            catch (InvalidOperationException e) { return Sonuc.HataOldu(e.Message); }   // ayar ya da günlük yok/bozuk
+            catch (Exception e) when (k.Ad is "satis" or "sonuc-sor") { return Sonuc.Bilinmiyor(e.Message); }
+            catch (Exception e) { return Sonuc.HataOldu(e.Message); }
+        }
+
+        private InposYazarKasa Kasa()
+        {
+            if (_kasa == null)
+            {
+                _ayar = Ayarlar.Oku(Ayarlar.Yol());
+                _kasa = new InposYazarKasa(_ayar);
+            }
+            return _kasa;
+        }
+
+        private Satis Satis() => new Satis(Kasa(), _gunluk ??= new Gunluk(Ayarlar.GunlukYolu()), _ayar);
+
+        /// <summary>Bağlantıyı bırakır; ayar bir sonraki komutta yeniden okunur.</summary>
+        private void Birak()
+        {
+            _kasa?.Dispose();
+            _kasa = null;
+        }
+
+        private static Sonuc Dene(Func<Sonuc> is_)
+        {
+            try { return is_(); }
+            catch (KasaHatasi e) { return Sonuc.HataOldu(e.Message); }
+        }
+
+        private Sonuc Durum()
+        {
+            var metin = new StringBuilder("Inpos kütüphanesi: ").AppendLine(InposYazarKasa.Surum());
+            Kasa();
+            metin.AppendLine($"Ayar: {Ayarlar.Yol()} · sicil {_ayar.Sicil} · uygulama no {_ayar.Uygulama} · dinlenen {_ayar.Ip}:{_ayar.DinlenenPort}");
+            try
+            {
+                _kasa.Baglan(_ayar.BaglantiSuresi);
+                metin.Append("Yazar kasa: ").Append(_kasa.Durum().Ham);
+            }
+            catch (KasaHatasi e) { metin.Append("Yazar kasa: ").Append(e.Message); }
+            return new Sonuc { Durum = "kesildi", Metin = metin.ToString() };
+        }
+    }
+}
