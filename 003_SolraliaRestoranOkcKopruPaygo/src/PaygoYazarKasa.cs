@@ -283,8 +283,8 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             _ => (null, "Satış"),
         };
 
-        /// <summary>Açık belge yoksa son (Z, fiş) numaraları; açık belge varsa ya da numara gelmediyse null.</summary>
-        public (uint Z, uint Fis)? SiradakiFis()
+        /// <summary>Açık belge yoksa Z ve sıradaki fiş numarası; açık belge varsa ya da numara gelmediyse null.</summary>
+        public (uint Z, uint Sonraki)? SiradakiFis()
         {
             var p = Gonder(Tags.Ping, new Members(), "Yazar kasa durumu (ping)");
             var durum = Durum(p.TranStatus);
@@ -403,6 +403,9 @@ namespace Solralia.Restoran.OkcKopru.Paygo
                 if (satirlar[i].Trim().Length > 0) l.Add(((i + 7).ToString("00"), satirlar[i].Trim()));
             return l;
         }
+
+        /// <summary>Açık fişi yazar kasada iptal eder (ödeme alınmamış olmalı).</summary>
+        public void BelgeIptal() => Gonder(Tags.CancelReceipt, new Members(), "Fiş iptal edilemedi");
 
         /// <summary>Fişi kapatır; ödenmemiş tutar kaldıysa hata verir.</summary>
         public void BelgeKapat(string fisSonu = null)

@@ -56,6 +56,48 @@ namespace Solralia.Restoran.OkcKopru.Paygo
 
         static readonly string[] Yonetim = { "--durum", "--esle", "--acik-fis-iptal", "--x-raporu", "--z-raporu", "--dur" };
 
+        /// <summary>
+        /// `--sunucu` yazar kasayı tutan süreci çalıştırır; Yonetim bayrakları sunucuya sorar; yoksa
+        /// standart girişten bir satır komut sunucuya gider ve cevabı tek satır olarak yazılır.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            var k = Array.IndexOf(args, "--kasa");
+            if (k >= 0 && k + 1 < args.Length) Ayarlar.KasaSec(args[k + 1]);
+            Ayarlar.Devral();
+            Ayarlar.Sahiplen(Ayarlar.Yol());
+            System.IO.Directory.CreateDirectory(Ayarlar.KasaKlasoru());
+            System.IO.Directory.CreateDirectory(Ayarlar.CalismaKlasoru());
+            if (Array.IndexOf(args, "--sunucu") >= 0) return Sunucu.Calistir();
+
+            var yonetim = Array.Find(args, a => Array.IndexOf(Yonetim, a) >= 0);
+            var istek = yonetim == null ? Console.In.ReadLine() ?? ""
+                : Json.Yaz(yonetim == "--x-raporu" || yonetim == "--z-raporu"
+                    ? new Komut { Ad = "rapor", Tur = yonetim.Substring(2, 1) }
+                    : new Komut { Ad = yonetim.Substring(2) });
+            // Satış, ayardaki satış süresi ve bağlantı payı kadar beklenir; öbür komutlar üç dakika.
+            var sure = TimeSpan.FromMinutes(3);
+            if (Satismi(istek))
+            {
+                Ayarlar ayar;
+                try { ayar = Ayarlar.Oku(Ayarlar.Yol()); }
+                catch (Exception) { ayar = new Ayarlar(); }
+                sure = ayar.SatisSuresi + TimeSpan.FromMinutes(1);
+            }
+            var cevap = Sor(istek, sure);
+            if (YenidenDenenmeli(cevap) && KapanmasiniBekle()) cevap = Sor(istek, sure);
+            Console.Out.WriteLine(cevap ?? Json.Yaz(_ulasildi
+                ? Sonuc.Bilinmiyor("Köprü sunucusu zamanında cevap vermedi.")
+                : Sonuc.HataOldu("Köprü sunucusuna ulaşılamadı.")));
+            return 0;
+        }
+
+        static bool Satismi(string istek)
+        {
+            try { return Json.Oku<Komut>(istek)?.Ad == "satis"; }
+            catch (Exception) { return false; }
+        }
+
         static bool YenidenDenenmeli(string cevap)
         {
             // An empty or unparsable reply is never treated as retryable.

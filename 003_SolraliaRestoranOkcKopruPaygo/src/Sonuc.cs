@@ -31,7 +31,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
     /// <summary>Yazar kasa hatası: bağlantı hatası mı, varsa cihazın hata kodu ve adım.</summary>
     public sealed class KasaHatasi : Exception
     {
-        public KasaHatasi(string mesaj, bool baglanti, int? kod = null) : base(mesaj)
+        public KasaHatasi(string mesaj, bool baglanti = false, int? kod = null) : base(mesaj)
         {
             // True means the register could not be reached; false with Kod means the device
             // answered with an error.

@@ -1,11 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using KopruOrtak;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace InposKopru.Tests
 {
@@ -15,35 +13,12 @@ namespace InposKopru.Tests
     /// </summary>
     public sealed class KopruTestleri : IDisposable
     {
-        private readonly string _klasor = Path.Combine(Path.GetTempPath(), "inpos-test-" + Guid.NewGuid().ToString("N"));
-        private string Ayar => Path.Combine(_klasor, "SolraliaRestoranAjan");
-
-        private static readonly string Exe = Path.Combine(
-            AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "InposKopru.Tests"), "002_SolraliaRestoranOkcKopruInpos"),
-            "inpos-kopru.exe");
+        private readonly KopruSureci _kopru = new KopruSureci("InposKopru.Tests", "002_SolraliaRestoranOkcKopruInpos", "inpos-kopru.exe");
+        private string Ayar => _kopru.Ayar;
 
         internal const string Satis = "{\"komut\":\"satis\",\"is\":{\"referans\":\"R1\",\"tutar_kurus\":3000,\"odeme_tipi\":\"NAKIT\",\"kalemler\":[{\"ad\":\"Çay\",\"adet\":2,\"birim_kurus\":1250,\"kdv\":10},{\"ad\":\"Su\",\"adet\":1,\"birim_kurus\":500,\"kdv\":20}]}}";
 
-        public KopruTestleri() => Directory.CreateDirectory(_klasor);
-
-        private string Kopru(string satir, params string[] argumanlar)
-        {
-            var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", argumanlar))
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-            };
-            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = _klasor;
-            psi.EnvironmentVariables["HOME"] = _klasor;
-            psi.EnvironmentVariables["TMPDIR"] = _klasor;
-            using (var p = Process.Start(psi))
-            {
-                p.StandardInput.WriteLine(satir);
-                p.StandardInput.Close();
-                var cevap = p.StandardOutput.ReadLine();
-                Assert.True(p.WaitForExit(120_000));
-                return Regex.Unescape(cevap ?? "");
-            }
-        }
+        private string Kopru(string satir, params string[] argumanlar) => _kopru.Calistir(satir, argumanlar);
 
         private void Kur(params string[] argumanlar) =>
             Assert.StartsWith("{\"durum\":\"kesildi\"", Kopru("{\"komut\":\"kur\",\"kurulum\":{\"sicil_no\":\"ab1234567890\"}}", argumanlar));
@@ -115,10 +90,6 @@ namespace InposKopru.Tests
             Assert.Contains("Yazar kasa: ReadyForSale", Kopru("", "--durum"));
         }
 
-        public void Dispose()
-        {
-            Kopru("", "--dur");
-            try { Directory.Delete(_klasor, true); } catch { }
-        }
+        public void Dispose() => _kopru.Dispose();
     }
 }
