@@ -63,4 +63,25 @@ public class OkcTestleri
         var ajan = (await o.PanelJson("/_panel/agents"))["agents"]![0]!;
         Assert.Equal(yol, ajan["yazar_kasalar"]![0]!["aciklama"]!.GetValue<string>());
     }
+
+    [Theory]
+    [InlineData("inpos", """{"sicil_no":"AB1234567890"}""")]
+    [InlineData("paygo", """{"baglanti":"tcp","ip":"127.0.0.1"}""")]
+    public async Task Kopru_uzerinden_satis_yer_tutucu_kasanin_numarasiyla_kesilir(string marka, string kurulum)
+    {
+        var kopru = Path.Combine(Ortam.Kok, "stubs", "okc", $"{marka}-kopru");
+        using var o = await PanelDongusuTestleri.Bagli(9, okc: new JsonObject { ["enabled"] = true, ["kopru_yolu"] = kopru });
+        try
+        {
+            Assert.Equal("kesildi", Durum(await Sor(o, "komutlar", $$"""{"tur":"kur","marka":"{{marka}}","kasa":"Kasa 1","kurulum":{{kurulum}}}""")));
+            Assert.Equal("kesildi", Durum(await Sor(o, "komutlar", $$"""{"tur":"esle","marka":"{{marka}}","kasa":"Kasa 1"}""")));
+            var satis = await Sor(o, "isler", Satis.Replace("inpos", marka), 180);
+            Assert.Equal(("kesildi", "1", "1"), (Durum(satis), satis["fis_no"]!.GetValue<string>(), satis["z_no"]!.GetValue<string>()));
+        }
+        finally
+        {
+            using var dur = System.Diagnostics.Process.Start(o.Surec(kopru, "--dur", "--kasa", "Kasa1"))!;
+            await dur.WaitForExitAsync();
+        }
+    }
 }
