@@ -41,9 +41,17 @@ public class PanelDongusuTestleri
             File.SetUnixFileMode(Path.Combine(bin, "lpstat"), (UnixFileMode)0b111_101_101);
             o.YolOnEki = bin;
         }
-        o.AjaniBaslat(ayar);
-        await Ortam.Bekle(async () => (await o.Sayfa()).Contains("Merkeze bağlanıldı"));
-        return o;
+        try
+        {
+            o.AjaniBaslat(ayar);
+            await Ortam.Bekle(async () => (await o.Sayfa()).Contains("Merkeze bağlanıldı"));
+            return o;
+        }
+        catch
+        {
+            o.Dispose();
+            throw;
+        }
     }
 
     private static Task<JsonNode> Yazdir(Ortam o, int yazici, string metin) =>
