@@ -1,8 +1,8 @@
-// STAND-IN for Inpos's InposExt .NET library (the register maker's, not served by NuGet). Only the
-// members that the bridge calls, behaving as one register kept in this process's memory: sections
-// 1–8 with names and VAT, a sale that opens with Z and receipt numbers, items adding up the total,
-// payments closing it, closed receipts readable by Z and number, cancel, key lock, paper and sale
-// limit. Each closed or cancelled receipt is also "printed" to inpos-rulo.txt in the working folder.
+// YER TUTUCU: Inpos'un InposExt .NET kütüphanesi (üreticinin; NuGet'te yok) yerine. Yalnız köprünün
+// çağırdığı üyeler; bu sürecin belleğinde tek yazar kasa gibi davranır: adı ve KDV'siyle 1–8
+// kısımları, Z ve fiş numarasıyla açılan satış, toplamı oluşturan kalemler, fişi kapatan ödemeler,
+// Z ve numarayla okunan kapanmış fişler, iptal, tuş kilidi, kâğıt ve fiş limiti. Kapanan ya da
+// iptal edilen her fiş çalışma klasöründeki inpos-rulo.txt'ye de "basılır".
 using System;
 using System.Collections.Generic;
 using System.IO;

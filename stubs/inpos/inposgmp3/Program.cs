@@ -1,7 +1,7 @@
-// STAND-IN for Inpos's pairing tool inposgmp3.exe (the maker's program, not available here). The
-// real tool pairs the register with this computer while a person presses keys on both; the
-// stand-in register (stubs/inpos/InposExt) needs no pairing, so this program exits at once. It
-// prints nothing: under Mono it shares the bridge server's standard output.
+// YER TUTUCU: Inpos'un eşleme aracı inposgmp3.exe (üreticinin programı, burada yok) yerine. Gerçek
+// araç, biri iki cihazda da tuşlara basarken yazar kasayı bu bilgisayarla eşler; yer tutucu kasa
+// (stubs/inpos/InposExt) eşleme istemediği için bu program hemen çıkar. Hiçbir şey yazmaz: Mono'da
+// köprü sunucusunun standart çıkışını paylaşır.
 internal static class Program
 {
     private static int Main() => 0;

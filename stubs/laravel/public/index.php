@@ -1,8 +1,8 @@
 <?php
-// STAND-IN for the central panel (a separate Laravel application that cannot be had here) and for
-// the Laravel app bundled with the agent's local server. It answers the agent's panel endpoints
-// from the accounts in data/hesaplar.json (PANEL_VERI overrides the file) and keeps its own state
-// (tokens, queued jobs, results) in storage/panel.json (PANEL_DEPO overrides it).
+// YER TUTUCU: merkez panel (burada edinilemeyen ayrı bir Laravel uygulaması) ve ajanın yerel
+// sunucusunun çalıştırdığı Laravel uygulaması yerine. Ajanın panel uçlarına data/hesaplar.json'daki
+// hesaplardan cevap verir (PANEL_VERI başka dosya verir); kendi durumunu (jetonlar, sıradaki işler,
+// sonuçlar) storage/panel.json'da tutar (PANEL_DEPO başka dosya verir).
 declare(strict_types=1);
 
 $kok = dirname(__DIR__);

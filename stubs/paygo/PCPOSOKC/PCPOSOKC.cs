@@ -1,12 +1,11 @@
-// STAND-IN for PayGo's PCPOSOKC .NET library (the register maker's, not served by NuGet). Only the
-// members that the bridge calls, behaving as one register kept in this process's memory: echo/ping
-// with mode, Z and last receipt number and transaction status; cashier login; mode change; pairing
-// (kept, as the real library keeps it, in a .ECR file in the working folder); VAT rates, section
-// list and meal-card list as text; a receipt opened, filled (one item or a batch), charged in one
-// or more payments and closed, or everything in one Transaction; its subtotal; cancel; receipt
-// copies by Z and number (error 236 for one that never was); X and Z report text. Closed receipts
-// are also "printed" to paygo-rulo.txt in the working folder; while a file named KAGIT-YOK stands
-// there, the printer is out of paper and every printing command answers error 2.
+// YER TUTUCU: PayGo'nun PCPOSOKC .NET kütüphanesi (üreticinin; NuGet'te yok) yerine. Yalnız köprünün
+// çağırdığı üyeler; bu sürecin belleğinde tek yazar kasa gibi davranır: mod, Z ve sıradaki fiş
+// numarası ve işlem durumuyla echo/ping; kasiyer girişi; mod değişimi; eşleme (gerçek kütüphane gibi
+// çalışma klasöründe bir .ECR dosyasında); metin olarak KDV oranları, kısım ve yemek kartı listesi;
+// açılan, doldurulan (tek kalem ya da toplu), bir ya da birkaç ödemeyle kapanan ya da tek
+// Transaction'da biten fiş; ara toplam; iptal; Z ve numarayla fiş kopyası (hiç olmamış fişte hata
+// 236); X ve Z rapor metni. Kapanan fişler çalışma klasöründeki paygo-rulo.txt'ye de "basılır";
+// orada KAGIT-YOK adlı bir dosya durdukça kâğıt yoktur ve basan her komut hata 2 verir.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
