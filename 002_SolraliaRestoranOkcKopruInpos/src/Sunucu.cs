@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.Serialization;
@@ -23,23 +22,11 @@ namespace Solralia.Restoran.OkcKopru.Inpos
         /// <summary>Kanalın adı; her kasa anahtarının kendi sunucusu var.</summary>
         public static string Kanal => "SolraliaInposKopru" + (Ayarlar.KasaAnahtari != null ? "-" + Ayarlar.KasaAnahtari : "");
 
-        /// <summary>Sunucunun süreç numarası ve başlangıç zamanı (adlı mutex Mono'da süreçler arası çalışmaz).</summary>
+        /// <summary>Sunucunun kimlik dosyası (bkz. SunucuKimligi).</summary>
         private static string KimlikYolu => Path.Combine(Ayarlar.KasaKlasoru(), "inpos-kopru.sunucu");
 
-        /// <summary>Bu kasanın sunucusu çalışıyor mu: kimlik dosyasındaki süreç hâlâ aynı süreç mi.</summary>
-        public static bool Calisiyor()
-        {
-            try
-            {
-                var parca = File.ReadAllText(KimlikYolu).Split(' ');
-                using var p = Process.GetProcessById(int.Parse(parca[0]));
-                // Mono aynı sürecin başlangıç zamanını kendi içinden ve dışarıdan birkaç ms farklı okur.
-                return !p.HasExited && Math.Abs(Kimlik(p) - long.Parse(parca[1])) < TimeSpan.TicksPerSecond;
-            }
-            catch { return false; }
-        }
-
-        private static long Kimlik(Process p) => p.StartTime.ToUniversalTime().Ticks;
+        /// <summary>Bu kasanın sunucusu çalışıyor mu.</summary>
+        public static bool Calisiyor() => SunucuKimligi.Calisiyor(KimlikYolu);
 
         public static int Calistir()
         {
@@ -47,7 +34,7 @@ namespace Solralia.Restoran.OkcKopru.Inpos
             // Kanal açılamıyorsa aynı kasanın başka bir sunucusu çalışıyordur.
             try { kanal = Yeni(); }
             catch (IOException) { return 1; }
-            using (var ben = Process.GetCurrentProcess()) File.WriteAllText(KimlikYolu, $"{ben.Id} {Kimlik(ben)}");
+            SunucuKimligi.Yaz(KimlikYolu);
 
             var sunucu = new Sunucu();
             try

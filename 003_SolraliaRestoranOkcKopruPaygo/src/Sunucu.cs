@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
@@ -25,23 +24,11 @@ namespace Solralia.Restoran.OkcKopru.Paygo
         /// <summary>Kanalın adı; her kasa anahtarının kendi sunucusu var.</summary>
         public static string Kanal => "SolraliaPaygoKopru" + (Ayarlar.KasaAnahtari != null ? "-" + Ayarlar.KasaAnahtari : "");
 
-        /// <summary>Sunucunun süreç numarası ve başlangıç zamanı (adlı mutex Mono'da süreçler arası çalışmaz).</summary>
+        /// <summary>Sunucunun kimlik dosyası (bkz. SunucuKimligi).</summary>
         private static string KimlikYolu => Path.Combine(Ayarlar.KasaKlasoru(), "paygo-kopru.sunucu");
 
-        /// <summary>Bu kasanın sunucusu çalışıyor mu: kimlik dosyasındaki süreç hâlâ aynı süreç mi.</summary>
-        public static bool Calisiyor()
-        {
-            try
-            {
-                var parca = File.ReadAllText(KimlikYolu).Split(' ');
-                using var p = Process.GetProcessById(int.Parse(parca[0]));
-                // Mono aynı sürecin başlangıç zamanını kendi içinden ve dışarıdan birkaç ms farklı okur.
-                return !p.HasExited && Math.Abs(Kimlik(p) - long.Parse(parca[1])) < TimeSpan.TicksPerSecond;
-            }
-            catch { return false; }
-        }
-
-        private static long Kimlik(Process p) => p.StartTime.ToUniversalTime().Ticks;
+        /// <summary>Bu kasanın sunucusu çalışıyor mu.</summary>
+        public static bool Calisiyor() => SunucuKimligi.Calisiyor(KimlikYolu);
 
         public static int Calistir()
         {
@@ -49,7 +36,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             // Kanal açılamıyorsa aynı kasanın başka bir sunucusu çalışıyordur.
             try { kanal = Yeni(); }
             catch (IOException) { return 1; }
-            using (var ben = Process.GetCurrentProcess()) File.WriteAllText(KimlikYolu, $"{ben.Id} {Kimlik(ben)}");
+            SunucuKimligi.Yaz(KimlikYolu);
             Yaz("sunucu açıldı");
 
             var sunucu = new Sunucu();
