@@ -65,7 +65,7 @@ namespace Inpos
         private const ulong Limit = 5_000_000;
         private static readonly object Kilit = new object();
         private static readonly List<Fis> Kapali = new List<Fis>();
-        private static bool _bagli, _tuslarKilitli;
+        private static bool _bagli;
         private static uint _z = 1, _sonFis;
         private static Fis _acik;
         private static InposExtErrorDetail _detay;
@@ -130,9 +130,9 @@ namespace Inpos
             }
         }
 
-        public static InposExtError BlockEcrKeys() { lock (Kilit) { _tuslarKilitli = true; return Bagli(); } }
+        public static InposExtError BlockEcrKeys() { lock (Kilit) { return Bagli(); } }
 
-        public static InposExtError UnblockEcrKeys() { lock (Kilit) { _tuslarKilitli = false; return Bagli(); } }
+        public static InposExtError UnblockEcrKeys() { lock (Kilit) { return Bagli(); } }
 
         public static InposExtError StartSale(uint zaman)
         {
