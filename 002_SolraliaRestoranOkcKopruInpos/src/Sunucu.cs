@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Pipes;
 using System.Runtime.Serialization;
 using System.Text;
 
@@ -9,12 +8,10 @@ namespace Solralia.Restoran.OkcKopru.Inpos
 {
     /// <summary>
     /// `--sunucu`: yazar kasayı tutan uzun ömürlü süreç. Her kanal bağlantısında bir JSON komut alır,
-    /// bir Sonuc yazar ve bağlantıyı kapatır.
+    /// bir Sonuc yazar ve bağlantıyı kapatır (bkz. KanalSunucusu).
     /// </summary>
-    public sealed class Sunucu
+    public sealed class Sunucu : KanalSunucusu
     {
-        private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
-
         private Ayarlar _ayar;
         private InposYazarKasa _kasa;
         private Gunluk _gunluk;
@@ -28,48 +25,19 @@ namespace Solralia.Restoran.OkcKopru.Inpos
         /// <summary>Bu kasanın sunucusu çalışıyor mu.</summary>
         public static bool Calisiyor() => SunucuKimligi.Calisiyor(KimlikYolu);
 
-        public static int Calistir()
-        {
-            NamedPipeServerStream kanal;
-            // Kanal açılamıyorsa aynı kasanın başka bir sunucusu çalışıyordur.
-            try { kanal = Yeni(); }
-            catch (IOException) { return 1; }
-            SunucuKimligi.Yaz(KimlikYolu);
+        public static int Calistir() => new Sunucu().Dinle(Kanal, KimlikYolu);
 
-            var sunucu = new Sunucu();
-            try
-            {
-                while (kanal != null)
-                {
-                    kanal.WaitForConnection();
-                    var devam = true;
-                    try
-                    {
-                        var satir = new StreamReader(kanal, Utf8, false, 4096, true).ReadLine();
-                        Komut komut = null;
-                        try { komut = string.IsNullOrWhiteSpace(satir) ? null : Json.Oku<Komut>(satir); }
-                        catch (SerializationException) { }
-                        devam = komut?.Ad != "dur";
-                        var sonuc = devam ? sunucu.Isle(komut) : new Sonuc { Durum = "kesildi", Metin = "Köprü sunucusu durdu." };
-                        var yaz = new StreamWriter(kanal, Utf8, 4096, true);
-                        yaz.WriteLine(Json.Yaz(sonuc));
-                        yaz.Flush();
-                    }
-                    catch (IOException) { /* istemci gitti */ }
-                    kanal.Dispose();
-                    kanal = devam ? Yeni() : null;
-                }
-            }
-            finally
-            {
-                kanal?.Dispose();
-                sunucu.Birak();
-                File.Delete(KimlikYolu);
-            }
-            return 0;
+        protected override (string Cevap, bool Devam) Cevapla(string satir)
+        {
+            Komut komut = null;
+            try { komut = string.IsNullOrWhiteSpace(satir) ? null : Json.Oku<Komut>(satir); }
+            catch (SerializationException) { }
+            var devam = komut?.Ad != "dur";
+            var sonuc = devam ? Isle(komut) : new Sonuc { Durum = "kesildi", Metin = "Köprü sunucusu durdu." };
+            return (Json.Yaz(sonuc), devam);
         }
 
-        private static NamedPipeServerStream Yeni() => new NamedPipeServerStream(Kanal, PipeDirection.InOut, 1);
+        protected override void Kapat() => Birak();
 
         private Sonuc Isle(Komut k)
         {

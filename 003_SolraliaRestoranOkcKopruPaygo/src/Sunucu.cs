@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Pipes;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
@@ -10,9 +9,9 @@ namespace Solralia.Restoran.OkcKopru.Paygo
 {
     /// <summary>
     /// `--sunucu`: yazar kasayı (PCPOSOKC kütüphanesini) tutan uzun ömürlü süreç. Her kanal
-    /// bağlantısında bir JSON komut alır, bir Sonuc yazar; yaptığını paygo-kopru.log'a yazar.
+    /// bağlantısında bir JSON komut alır, bir Sonuc yazar (bkz. KanalSunucusu); yaptığını paygo-kopru.log'a yazar.
     /// </summary>
-    public sealed class Sunucu
+    public sealed class Sunucu : KanalSunucusu
     {
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
 
@@ -30,53 +29,27 @@ namespace Solralia.Restoran.OkcKopru.Paygo
         /// <summary>Bu kasanın sunucusu çalışıyor mu.</summary>
         public static bool Calisiyor() => SunucuKimligi.Calisiyor(KimlikYolu);
 
-        public static int Calistir()
-        {
-            NamedPipeServerStream kanal;
-            // Kanal açılamıyorsa aynı kasanın başka bir sunucusu çalışıyordur.
-            try { kanal = Yeni(); }
-            catch (IOException) { return 1; }
-            SunucuKimligi.Yaz(KimlikYolu);
-            Yaz("sunucu açıldı");
+        public static int Calistir() => new Sunucu().Dinle(Kanal, KimlikYolu);
 
-            var sunucu = new Sunucu();
-            try
-            {
-                while (kanal != null)
-                {
-                    kanal.WaitForConnection();
-                    var devam = true;
-                    try
-                    {
-                        var satir = new StreamReader(kanal, Utf8, false, 4096, true).ReadLine();
-                        Komut komut = null;
-                        try { komut = string.IsNullOrWhiteSpace(satir) ? null : Json.Oku<Komut>(satir); }
-                        catch (SerializationException) { }
-                        Yaz($"komut {komut?.Ad} {komut?.Is?.Referans ?? komut?.Referans ?? komut?.Tur}");
-                        var sonuc = komut?.Ad == "dur" ? new Sonuc { Durum = "kesildi", Metin = "Köprü sunucusu durdu." } : sunucu.Isle(komut);
-                        // Yeniden: kütüphane komut kasaya gitmeden yeniden açılmalı; istemci yeni sunucuya gönderir.
-                        devam = komut?.Ad != "dur" && !sonuc.Yeniden;
-                        Yaz($"sonuç {sonuc.Durum} {sonuc.FisNo} {sonuc.Hata}".TrimEnd());
-                        var yaz = new StreamWriter(kanal, Utf8, 4096, true);
-                        yaz.WriteLine(Json.Yaz(sonuc));
-                        yaz.Flush();
-                    }
-                    catch (IOException) { /* istemci gitti */ }
-                    kanal.Dispose();
-                    kanal = devam ? Yeni() : null;
-                }
-            }
-            finally
-            {
-                kanal?.Dispose();
-                sunucu._kasa?.Birak();
-                File.Delete(KimlikYolu);
-                Yaz("sunucu kapandı");
-            }
-            return 0;
+        protected override void Acildi() => Yaz("sunucu açıldı");
+
+        protected override (string Cevap, bool Devam) Cevapla(string satir)
+        {
+            Komut komut = null;
+            try { komut = string.IsNullOrWhiteSpace(satir) ? null : Json.Oku<Komut>(satir); }
+            catch (SerializationException) { }
+            Yaz($"komut {komut?.Ad} {komut?.Is?.Referans ?? komut?.Referans ?? komut?.Tur}");
+            var sonuc = komut?.Ad == "dur" ? new Sonuc { Durum = "kesildi", Metin = "Köprü sunucusu durdu." } : Isle(komut);
+            Yaz($"sonuç {sonuc.Durum} {sonuc.FisNo} {sonuc.Hata}".TrimEnd());
+            // Yeniden: kütüphane komut kasaya gitmeden yeniden açılmalı; istemci yeni sunucuya gönderir.
+            return (Json.Yaz(sonuc), komut?.Ad != "dur" && !sonuc.Yeniden);
         }
 
-        private static NamedPipeServerStream Yeni() => new NamedPipeServerStream(Kanal, PipeDirection.InOut, 1);
+        protected override void Kapat()
+        {
+            _kasa?.Birak();
+            Yaz("sunucu kapandı");
+        }
 
         /// <summary>Köprünün kendi günlüğü (paygo-kopru.log); 2 MB'ı geçince .eski'ye taşınır.</summary>
         public static void Yaz(string metin)
