@@ -94,6 +94,8 @@ public sealed class OkcKopru
         using var surec = new Process { StartInfo = psi };
         try { if (!surec.Start()) return new OkcSonuc { Durum = basSonuc, Hata = "Köprü başlatılamadı." }; }
         catch (Exception ex) { return new OkcSonuc { Durum = basSonuc, Hata = $"Köprü başlatılamadı: {ex.Message}" }; }
+        // Hata akışı boşaltılır; dolarsa köprü yazarken takılır ve cevabı hiç gelmez.
+        surec.BeginErrorReadLine();
 
         using var sure = CancellationTokenSource.CreateLinkedTokenSource(ct);
         sure.CancelAfter(TimeSpan.FromSeconds(saniye));

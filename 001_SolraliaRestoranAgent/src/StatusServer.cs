@@ -41,11 +41,11 @@ public sealed class StatusServer
     }
 
     /// <summary>
-    /// Form gönderiliyorken ya da şube seçimi bekleniyorken sayfa kendi
-    /// kendini 10 saniyede bir çekmesin; aksi hâlde yazdığı anda silinir.
+    /// Giriş ya da "Yeniden bağlan" formu gösteriliyorken veya şube seçimi bekleniyorken
+    /// sayfa kendi kendini 10 saniyede bir çekmesin; aksi hâlde yazdığı anda silinir.
     /// </summary>
     private bool FormGosteriliyor(bool formlar) =>
-        formlar && !_config.IsConfigured || (_bekleyen is { } giris && Taze(giris));
+        formlar || (_bekleyen is { } giris && Taze(giris));
 
     private static bool Taze(BekleyenGiris giris) =>
         DateTime.UtcNow - giris.At < TimeSpan.FromMinutes(5);

@@ -35,6 +35,7 @@ public class AjanTestleri
         var bagli = await o.Sayfa();
         Assert.Contains("<h2>Durum</h2>", bagli);
         Assert.DoesNotContain("Panele bağlan", bagli);
+        Assert.DoesNotContain("http-equiv=\"refresh\"", bagli);   // "Yeniden bağlan" formuna yazılan silinmesin
         Assert.Contains("Bağlanıldı: Deniz Lokantası / Kadıköy", bagli);
     }
 
