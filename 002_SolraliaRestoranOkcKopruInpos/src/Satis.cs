@@ -294,7 +294,7 @@ public sealed class Satis
     }
 
     private static bool Tamam(FisToplami? fis, Kayit kayit)
-        => fis is { } f && (long)f.Toplam == kayit.TutarKurus && (f.KalanOdeme == 0 || f.KalanOdeme == f.Toplam);
+        => fis is { } f && (long)f.Toplam == kayit.TutarKurus && f.KalanOdeme == 0;
 
     private Durum DurumYeniden()
     {

@@ -73,7 +73,8 @@ namespace Solralia.Restoran.OkcKopru.Inpos
         /// </summary>
         [DataMember(Name = "tutar_kurus")] public long TutarKurus { get; set; }
         /// <summary>
-        /// No default value here, unlike Kalemler, so a job without "odemeler" has a null list.
+        /// A job without "odemeler" has a null list. The serializer skips initializers, so the same
+        /// holds for Kalemler; callers check both for null.
         /// </summary>
         [DataMember(Name = "odemeler")] public List<Odeme> Odemeler { get; set; }
         [DataMember(Name = "kalemler")] public List<Kalem> Kalemler { get; set; } = new List<Kalem>();

@@ -23,7 +23,7 @@ namespace InposKopru.Tests
         private sealed class SahteKasa : IYazarKasa
         {
             public Ekran Ekran = Ekran.AnaMenu;
-            public bool OdemeRed, KalemdeKop;
+            public bool OdemeRed, KalemdeKop, OdemesizAnaMenu;
             public int Baslatilan, Iptal;
             public readonly Dictionary<(uint, uint), FisToplami> Kapali = new Dictionary<(uint, uint), FisToplami>();
             private ulong _toplam;
@@ -54,7 +54,7 @@ namespace InposKopru.Tests
             {
                 if (OdemeRed) { Ekran = Ekran.KartIptal; return; }
                 Ekran = Ekran.AnaMenu;
-                Kapali[(7, _fis)] = new FisToplami(_toplam, 0);
+                Kapali[(7, _fis)] = new FisToplami(_toplam, OdemesizAnaMenu ? _toplam : 0);
             }
 
             public void OdemeEkle(OdemeTipi tip, ulong kurus) { }
@@ -79,6 +79,15 @@ namespace InposKopru.Tests
             Assert.Equal("Ödeme alınamadı; satış yazar kasada iptal edildi.", sonuc.Hata);
             Assert.Equal(1, _kasa.Iptal);
             Assert.Equal("yok", Satis().SonucSor("R1").Durum);
+        }
+
+        [Fact]
+        public void Ana_menude_tutari_odenmemis_fis_kesildi_sayilmaz()
+        {
+            _kasa.OdemesizAnaMenu = true;
+            var sonuc = Satis().SatisYap(Is());
+            Assert.Equal("bilinmiyor", sonuc.Durum);
+            Assert.StartsWith("Fiş 41 (Z 7) yazar kasada farklı: toplam 30.00 TL, kalan 30.00 TL.", sonuc.Hata);
         }
 
         [Fact]
