@@ -255,9 +255,11 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             {
                 // Hata metni, akışın hangi adımda kaldığına göre adlandırılır.
                 var (adim, olay) = Adim(son.ResponsedTag);
-                // Gonder messages start with the ne text ("Satış"). Cutting it off and putting the
-                // step name first turns "Satış: zaman aşımı" into "Ödeme alınamadı: zaman aşımı".
-                throw new KasaHatasi(olay + h.Message.Substring("Satış".Length), h.Baglanti, h.Kod) { Adim = adim };
+                // Most Gonder messages start with the ne text ("Satış"). Cutting it off and putting the
+                // step name first turns "Satış: zaman aşımı" into "Ödeme alınamadı: zaman aşımı";
+                // the DF6F 1 and 30 messages don't, so they are kept whole after the step name.
+                var metin = h.Message.StartsWith("Satış") ? h.Message.Substring("Satış".Length) : ": " + h.Message;
+                throw new KasaHatasi(olay + metin, h.Baglanti, h.Kod) { Adim = adim };
             }
             // A reply with no error code but not ending on TransactionAck means the flow stopped
             // part-way. The step is named from that last reply.

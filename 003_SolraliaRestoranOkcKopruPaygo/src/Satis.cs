@@ -218,8 +218,6 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             switch (durum)
             {
                 case BelgeDurumu.Iptal:
-                // A receipt the device does not know is treated the same as a cancelled one.
-                case BelgeDurumu.Yok:
                     return Sonuc.HataOldu($"{neden}; fiş yazar kasada iptal edilmiş.");
                 case BelgeDurumu.Kapali:
                     return Sonuc.Bilinmiyor($"{neden}; fiş {kayit.Fis} (Z {kayit.Z}) yazar kasada kapanmış. Tutarı cihazda kontrol edin, fiş no elle girilmeli.");

@@ -132,6 +132,15 @@ namespace PaygoKopru.Tests
         }
 
         [Fact]
+        public void Kasanin_bilmedigi_yarim_fis_iptal_sayilmaz_yeniden_kesilmez()
+        {
+            new Gunluk(_gunluk).Yaz(new Kayit { Referans = "R1", Asama = Kayit.Satista, Z = 5, Fis = 3, TutarKurus = 3000 });
+            var sonuc = Satis().SatisYap(Is());
+            Assert.Equal("bilinmiyor", sonuc.Durum);
+            Assert.Equal(0, _kasa.Acilan);
+        }
+
+        [Fact]
         public void Kasada_baskasinin_acik_fisi_varsa_satis_baslamaz()
         {
             _kasa.Durum = BelgeDurumu.Acik;
