@@ -13,7 +13,7 @@ namespace InposKopru.Tests
     /// </summary>
     public sealed class KopruTestleri : IDisposable
     {
-        private readonly KopruSureci _kopru = new KopruSureci("InposKopru.Tests", "002_SolraliaRestoranOkcKopruInpos", "inpos-kopru.exe");
+        private readonly KopruSureci _kopru = new KopruSureci("InposKopru.Tests", "Solralia.Restoran.OkcKopru.Inpos", "inpos-kopru.exe");
         private string Ayar => _kopru.Ayar;
 
         internal const string Satis = "{\"komut\":\"satis\",\"is\":{\"referans\":\"R1\",\"tutar_kurus\":3000,\"odeme_tipi\":\"NAKIT\",\"kalemler\":[{\"ad\":\"Çay\",\"adet\":2,\"birim_kurus\":1250,\"kdv\":10},{\"ad\":\"Su\",\"adet\":1,\"birim_kurus\":500,\"kdv\":20}]}}";

@@ -9,7 +9,7 @@ namespace PaygoKopru.Tests
     /// <summary>paygo-kopru.exe'nin kendisi, mono altında; arkada yer tutucu PayGo yazar kasası.</summary>
     public sealed class KopruTestleri : IDisposable
     {
-        private readonly KopruSureci _kopru = new KopruSureci("PaygoKopru.Tests", "003_SolraliaRestoranOkcKopruPaygo", "paygo-kopru.exe");
+        private readonly KopruSureci _kopru = new KopruSureci("PaygoKopru.Tests", "Solralia.Restoran.OkcKopru.Paygo", "paygo-kopru.exe");
         private string Rulo => File.ReadAllText(Path.Combine(_kopru.Ayar, "paygo", "paygo-rulo.txt"));
 
         internal const string Satis = "{\"komut\":\"satis\",\"is\":{\"referans\":\"R1\",\"tutar_kurus\":3000,\"odeme_tipi\":\"NAKIT\",\"kalemler\":[{\"ad\":\"Çay\",\"adet\":2,\"birim_kurus\":1250,\"kdv\":10},{\"ad\":\"Su\",\"adet\":1,\"birim_kurus\":500,\"kdv\":20}]}}";
