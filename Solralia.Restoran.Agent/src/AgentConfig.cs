@@ -13,11 +13,10 @@ public sealed class AgentConfig
     public const string VarsayilanPanel = "https://restoran.solralia.com";
 
     /// <summary>
-    /// The initializer repeats VarsayilanPanel; Load also puts VarsayilanPanel back when the file
-    /// holds a blank or whitespace address.
+    /// Load also puts VarsayilanPanel back when the file holds a blank or whitespace address.
     /// </summary>
     [JsonPropertyName("server_url")]
-    public string ServerUrl { get; set; } = "https://restoran.solralia.com";
+    public string ServerUrl { get; set; } = VarsayilanPanel;
 
     [JsonPropertyName("token")]
     public string Token { get; set; } = "";
@@ -54,7 +53,7 @@ public sealed class AgentConfig
                 : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".config"),
             "SolraliaRestoranAjan");
 
-    public static string Path_() => Path.Combine(Directory(), "agent.json");
+    public static string FilePath() => Path.Combine(Directory(), "agent.json");
 
     /// <summary>
     /// Never throws on a missing or unreadable file: it returns defaults instead, and a JSON
@@ -65,7 +64,7 @@ public sealed class AgentConfig
         AgentConfig config;
         try
         {
-            var file = Path_();
+            var file = FilePath();
             config = !File.Exists(file)
                 ? new AgentConfig()
                 : JsonSerializer.Deserialize<AgentConfig>(File.ReadAllText(file)) ?? new AgentConfig();
@@ -90,7 +89,7 @@ public sealed class AgentConfig
     public void Save()
     {
         System.IO.Directory.CreateDirectory(Directory());
-        File.WriteAllText(Path_(), JsonSerializer.Serialize(this, Json));
+        File.WriteAllText(FilePath(), JsonSerializer.Serialize(this, Json));
     }
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Solralia.Restoran.Agent;
 using static System.Console;
 
 namespace Solralia.Restoran.Agent;

@@ -86,7 +86,7 @@ public static class RawPrinter
         {
             // Connect failures arrive wrapped in an AggregateException, so the base exception is
             // unwrapped to reach the SocketException and its error code.
-            var reason = ae.GetBaseException() is System.Net.Sockets.SocketException s
+            var reason = ae.GetBaseException() is SocketException s
                 ? SocketReason(s)
                 : ae.GetBaseException().Message;
 
@@ -243,13 +243,13 @@ public static class RawPrinter
         }
     }
 
-    private static string SocketReason(System.Net.Sockets.SocketException e) => e.SocketErrorCode switch
+    private static string SocketReason(SocketException e) => e.SocketErrorCode switch
     {
-        System.Net.Sockets.SocketError.ConnectionRefused => "yazıcı bağlantıyı reddetti (kapalı ya da yanlış port)",
-        System.Net.Sockets.SocketError.NetworkUnreachable
-        or System.Net.Sockets.SocketError.HostUnreachable => "yazıcıya ağdan ulaşılamıyor",
-        System.Net.Sockets.SocketError.TimedOut => "yazıcı yanıt vermiyor",
-        System.Net.Sockets.SocketError.HostNotFound => "IP adresi bulunamadı",
+        SocketError.ConnectionRefused => "yazıcı bağlantıyı reddetti (kapalı ya da yanlış port)",
+        SocketError.NetworkUnreachable
+        or SocketError.HostUnreachable => "yazıcıya ağdan ulaşılamıyor",
+        SocketError.TimedOut => "yazıcı yanıt vermiyor",
+        SocketError.HostNotFound => "IP adresi bulunamadı",
         _ => e.Message,
     };
 

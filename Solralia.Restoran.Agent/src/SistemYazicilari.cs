@@ -17,7 +17,7 @@ public static class SistemYazicilari
     private static extern bool ClosePrinter(nint printer);
 
     // Değerler WinSpool.h'tan.
-    // LOCAL|CONNECTIONS, PRINT_INFO_4 düzeyinde makine üzerindeki ve paylaşımlı tüm kuyrukları verir.
+    // LOCAL|CONNECTIONS, PRINTER_INFO_4 düzeyinde makine üzerindeki ve paylaşımlı tüm kuyrukları verir.
     private const uint PRINTER_ENUM_LOCAL = 2;
     private const uint PRINTER_ENUM_CONNECTIONS = 4;
 
@@ -81,8 +81,7 @@ public static class SistemYazicilari
             {
                 // The structures sit back to back at the start of the buffer; their strings are
                 // pointers into the rest of it.
-                var adB = buffer + i * structSize;
-                var info = Marshal.PtrToStructure<PRINTER_INFO_4>(adB);
+                var info = Marshal.PtrToStructure<PRINTER_INFO_4>(buffer + i * structSize);
                 if (info.pPrinterName is { Length: > 0 })
                     list.Add(info.pPrinterName);
             }

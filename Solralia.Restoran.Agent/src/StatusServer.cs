@@ -105,10 +105,9 @@ public sealed class StatusServer
             try { context = await _listener.GetContextAsync(); }
             catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { break; }
 
-            var ctx = context;
             // Each request is handled on its own task, so a slow sign-in cannot hold up
             // GetContextAsync.
-            _ = Task.Run(() => Handle(ctx));
+            _ = Task.Run(() => Handle(context));
         }
     }
 
@@ -457,7 +456,7 @@ bağlamayı sorar (Yazıcılar ya da Yazar Kasa sayfasında ""Bu işletmeye bağ
         {
             // A new bridge object is created on every render, only to read its description for
             // display.
-            var köprü = new OkcKopru(_config.Okc);
+            var kopru = new OkcKopru(_config.Okc);
             var simulator = _config.Okc.Simulator
                 ? @"<p class=""bad""><b>SİMÜLATÖR AÇIK:</b> gerçek yazar kasaya gitmiyor, fiş numaraları sahte ve mali değeri yok. Yalnız deneme içindir.</p>"
                 : "";
@@ -466,7 +465,7 @@ bağlamayı sorar (Yazıcılar ya da Yazar Kasa sayfasında ""Bu işletmeye bağ
   <h2>Yazar kasa (kablolu)</h2>
   {simulator}
   <table>
-    <tr><td>Köprü</td><td class=""muted"">{Esc(köprü.Aciklama("{marka}"))}</td></tr>
+    <tr><td>Köprü</td><td class=""muted"">{Esc(kopru.Aciklama("{marka}"))}</td></tr>
     <tr><td>Son işlem</td><td>{Esc(_state.OkcSonIslem)} <span class=""muted"">{Time(_state.OkcSonIslemAt)}</span></td></tr>
   </table>");
 

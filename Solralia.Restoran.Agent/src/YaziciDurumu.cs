@@ -64,7 +64,7 @@ public static class YaziciDurumu
 
     /// <summary>İşin durum bayrakları; iş kuyrukta artık yoksa null.</summary>
     public static uint? IsDurumu(nint printer, int isNo) =>
-        Al<JOB_INFO_1>((b, s) => (GetJob(printer, (uint)isNo, 1, b, s, out var n), n)) is { } is_ ? is_.Status : null;
+        Al<JOB_INFO_1>((b, s) => (GetJob(printer, (uint)isNo, 1, b, s, out var n), n)) is { } bilgi ? bilgi.Status : null;
 
     /// <summary>İş yazıcıya gitti ya da kuyruktan çıkıyor.</summary>
     public static bool Bitti(uint durum) =>
