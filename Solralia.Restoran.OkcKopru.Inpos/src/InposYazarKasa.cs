@@ -157,7 +157,7 @@ namespace Solralia.Restoran.OkcKopru.Inpos
             // is ended with the given type.
             if (firma > 0 && kalan > 0)
                 Kontrol(InposExt.AddPayment(Tip(tip), kalan,
-                    (Acquirer)(int)firma, Acquirer.Otomatik), "Ödeme gönderilemedi");
+                    (Acquirer)firma, Acquirer.Otomatik), "Ödeme gönderilemedi");
             else
                 Kontrol(InposExt.EndSale(Tip(tip)), "Ödeme gönderilemedi");
         }
@@ -230,7 +230,7 @@ namespace Solralia.Restoran.OkcKopru.Inpos
 
         private static KasaHatasi Hata(string ne, InposExtError e)
         {
-            var ne2 = e switch
+            var neden = e switch
             {
                 InposExtError.Connection => "bağlantı yok",
                 InposExtError.NotInitialized => "bağlantı kurulmamış",
@@ -250,9 +250,9 @@ namespace Solralia.Restoran.OkcKopru.Inpos
             var detay = InposExt.ErrorDetail();
             var kod = detay == InposExtErrorDetail.NoError
                 ? e.ToString() : $"{e}/{detay}";
-            return new KasaHatasi(ne2 == null
+            return new KasaHatasi(neden == null
                 ? $"{ne} ({kod})."
-                : $"{ne}: {ne2} ({kod}).", Baglanti(e));
+                : $"{ne}: {neden} ({kod}).", Baglanti(e));
         }
     }
 

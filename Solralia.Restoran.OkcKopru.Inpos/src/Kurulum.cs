@@ -75,18 +75,18 @@ namespace Solralia.Restoran.OkcKopru.Inpos
             {
                 UseShellExecute = true,
                 WorkingDirectory = Ayarlar.KasaKlasoru(),
-            })!;
+            });
             if (surec == null) return Sonuc.HataOldu("Inpos eşleme aracı açılamadı.");
             Pencere.OneGetir(surec);
             while (DateTime.Now < son && !surec.HasExited) Thread.Sleep(500);
             Kapat(surec);
 
-            var son2 = dene();
-            return son2.Durum == "kesildi"
-                ? son2
+            var sonuc = dene();
+            return sonuc.Durum == "kesildi"
+                ? sonuc
                 : Sonuc.HataOldu("Yazar kasa bu bilgisayara bağlanmadı; eşleme yapılmamış olabilir. " +
                     "Cihazda Uygulama Eşle → Giriş, hemen ardından pencerede Eşle; " +
-                    "\"Eşleşme başarılı\" görünce pencereyi kapatın. (" + son2.Hata + ")");
+                    "\"Eşleşme başarılı\" görünce pencereyi kapatın. (" + sonuc.Hata + ")");
         }
 
         private static void Kapat(Process surec)
@@ -136,7 +136,7 @@ namespace Solralia.Restoran.OkcKopru.Inpos
 
         private static string Ipler()
         {
-            var sayi = NetworkInterface.GetAllNetworkInterfaces()
+            var adresler = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up
                     && n.NetworkInterfaceType is not NetworkInterfaceType.Loopback
                         and not NetworkInterfaceType.Tunnel)
@@ -146,7 +146,7 @@ namespace Solralia.Restoran.OkcKopru.Inpos
                     && !a.Address.ToString().StartsWith("169.254."))
                 .Select(a => a.Address.ToString())
                 .Distinct().ToList();
-            return sayi.Count == 0 ? "bulunamadı (ağ kablosu takılı mı?)" : string.Join(" / ", sayi);
+            return adresler.Count == 0 ? "bulunamadı (ağ kablosu takılı mı?)" : string.Join(" / ", adresler);
         }
     }
 

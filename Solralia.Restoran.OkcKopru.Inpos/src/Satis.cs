@@ -41,8 +41,8 @@ public sealed class Satis
         var onceki = _gunluk.Bul(referans);
         // A previous attempt that already ended as issued is returned unchanged, so a retry with
         // the same reference never prints a second receipt.
-        if (onceki != null && onceki.Asama == "bitti" && onceki.Sonuc?.Durum == "kesildi") return onceki.Sonuc!;
-        if (onceki != null && onceki.Asama != "bitti")
+        if (onceki != null && onceki.Asama == Kayit.Bitti && onceki.Sonuc?.Durum == "kesildi") return onceki.Sonuc;
+        if (onceki != null && onceki.Asama != Kayit.Bitti)
         {
             // An unfinished earlier attempt is resolved on the register first. If it turns out
             // issued or stays unknown, that outcome is returned and no new sale is started.
@@ -82,7 +82,7 @@ public sealed class Satis
         // reference. Z, receipt number and result are cleared because they belonged to the
         // previous attempt.
         var kayit = onceki ?? new Kayit { Referans = referans };
-        kayit.Asama = "baslatiliyor";
+        kayit.Asama = Kayit.Baslatiliyor;
         kayit.TutarKurus = job.TutarKurus;
         kayit.Z = null;
         kayit.Fis = null;
@@ -101,7 +101,7 @@ public sealed class Satis
                 kayit.Fis = fis;
                 // Z and receipt numbers are saved as soon as the register returns them.
                 // FisiDogrula and YarimSatisiKapat need them later to look up this receipt.
-                kayit.Asama = "satista";
+                kayit.Asama = Kayit.Satista;
                 _gunluk.Yaz(kayit);
 
                 ulong toplam = 0;
@@ -114,7 +114,7 @@ public sealed class Satis
                     throw new KasaHatasi($"Yazar kasa toplamı {toplam / 100m:0.00} TL, satış {job.TutarKurus / 100m:0.00} TL; satış iptal edildi.", false);
                 // "bitiriliyor" is logged before any payment command. From this point a lost
                 // connection is resolved by waiting for the outcome, not by cancelling.
-                kayit.Asama = "bitiriliyor";
+                kayit.Asama = Kayit.Bitiriliyor;
                 _gunluk.Yaz(kayit);
             }
             catch (KasaHatasi e)
@@ -157,7 +157,7 @@ public sealed class Satis
         var kayit = _gunluk.Bul(referans);
         if (kayit == null) return Sonuc.Yok(null);
         // A recorded error is reported as "yok", so the caller treats the reference as not issued.
-        if (kayit.Asama == "bitti" && kayit.Sonuc != null) return kayit.Sonuc.Durum == "hata" ? Sonuc.Yok(kayit.Sonuc.Hata) : kayit.Sonuc;
+        if (kayit.Asama == Kayit.Bitti && kayit.Sonuc != null) return kayit.Sonuc.Durum == "hata" ? Sonuc.Yok(kayit.Sonuc.Hata) : kayit.Sonuc;
 
         var bitis = _saat.Simdi + SorguSuresi;
         var sonuc = Kapat(kayit, Baglanip(() => SonucuBul(kayit, bitis)));
@@ -171,15 +171,15 @@ public sealed class Satis
     {
         // Before "bitiriliyor" no payment was sent, so an open receipt can still be cancelled
         // instead of waited on.
-        if (kayit.Asama != "bitiriliyor") return YarimSatisiKapat(kayit, "Satış yazar kasada yarım kalmıştı");
+        if (kayit.Asama != Kayit.Bitiriliyor) return YarimSatisiKapat(kayit, "Satış yazar kasada yarım kalmıştı");
         return Bekle(kayit, bitis);
     }
 
-    private Sonuc Baglanip(Func<Sonuc> is_)
+    private Sonuc Baglanip(Func<Sonuc> islem)
     {
         try { _kasa.Baglan(Kalan(_ayar.BaglantiSuresi, _saat.Simdi + SorguSuresi)); }
         catch (KasaHatasi e) { return Sonuc.Bilinmiyor(e.Message); }
-        return is_();
+        return islem();
     }
 
     private Sonuc YarimSatisiKapat(Kayit kayit, string neden)
@@ -308,7 +308,7 @@ public sealed class Satis
         // later query or retry resolves it again.
         if (sonuc.Kesin)
         {
-            kayit.Asama = "bitti";
+            kayit.Asama = Kayit.Bitti;
             kayit.Sonuc = sonuc;
             _gunluk.Yaz(kayit);
         }
@@ -360,14 +360,14 @@ public sealed class Satis
 
         // At most one part may be taken by the register itself (card or meal card). Two such parts
         // cannot be split into a single finishing command.
-        var elleme = cozuldu.Where(t => t.Tip != OdemeTipi.Nakit).ToList();
-        if (elleme.Count > 1)
+        var kartParcalari = cozuldu.Where(t => t.Tip != OdemeTipi.Nakit).ToList();
+        if (kartParcalari.Count > 1)
             return (null, "Karma ödemede yazar kasanın çektiği tek parça olabilir (kart ya da yemek kartı); fiş no elle girilmeli.");
 
         var plan = new Plan();
         // Cash-only mixed payments finish with the last part. Every other part is sent beforehand,
         // in its original order.
-        var son = elleme.Count == 1 ? elleme[0] : cozuldu[cozuldu.Count - 1]; // kart ya da yemek kartı yoksa son parça
+        var son = kartParcalari.Count == 1 ? kartParcalari[0] : cozuldu[cozuldu.Count - 1]; // kart ya da yemek kartı yoksa son parça
         // Parts are compared by reference, so two equal cash parts do not drop each other.
         foreach (var (tip, odeme) in cozuldu.Where(t => t.Odeme != son.Odeme))
             plan.Onceden.Add((tip, odeme.TutarKurus));
@@ -415,7 +415,7 @@ public sealed class Satis
         return kalan < istenen ? (kalan > TimeSpan.FromSeconds(1) ? kalan : TimeSpan.FromSeconds(1)) : istenen;
     }
 
-    private static void Dene(Action is_) { try { is_(); } catch (KasaHatasi) { } }
+    private static void Dene(Action islem) { try { islem(); } catch (KasaHatasi) { } }
 
     /// <summary>Satışın ödeme komutları: bitirici ödeme ve ondan önce eklenen parçalar.</summary>
     public sealed class Plan

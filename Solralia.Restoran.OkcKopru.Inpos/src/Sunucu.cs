@@ -91,9 +91,9 @@ namespace Solralia.Restoran.OkcKopru.Inpos
             _kasa = null;
         }
 
-        private static Sonuc Dene(Func<Sonuc> is_)
+        private static Sonuc Dene(Func<Sonuc> islem)
         {
-            try { return is_(); }
+            try { return islem(); }
             catch (KasaHatasi e) { return Sonuc.HataOldu(e.Message); }
         }
 
