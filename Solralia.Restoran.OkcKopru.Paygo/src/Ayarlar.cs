@@ -182,11 +182,11 @@ namespace Solralia.Restoran.OkcKopru.Paygo
         {
             // Only ASCII letters and digits, '-' and '_' are kept, up to 40 characters, so the key
             // is safe as a folder name; "kasa 1/ü" becomes "kasa1".
-            var tertip = new string((anahtar ?? "").Where(c =>
+            var temiz = new string((anahtar ?? "").Where(c =>
                 char.IsLetterOrDigit(c) && c < 128 || c is '-' or '_').Take(40).ToArray());
             // A key that is empty after filtering counts as an unkeyed install, so every path
             // falls back to the shared folders.
-            KasaAnahtari = tertip.Length > 0 ? tertip : null;
+            KasaAnahtari = temiz.Length > 0 ? temiz : null;
         }
 
         /// <summary>Anahtarlı kurulumda kasanın kendi klasörü (paygo\kasalar\&lt;anahtar&gt;); yoksa ana klasör.</summary>
@@ -219,8 +219,8 @@ namespace Solralia.Restoran.OkcKopru.Paygo
                 var calisma = Path.Combine(Klasor(), "paygo");
                 foreach (var f in Directory.Exists(calisma) ? Directory.GetFiles(calisma, "*.ECR", SearchOption.TopDirectoryOnly) : Array.Empty<string>())
                     File.Copy(f, Path.Combine(KasaKlasoru(), Path.GetFileName(f)), true);
-                var gecelik = Path.Combine(Klasor(), "paygo-kopru-gunluk.json");
-                if (File.Exists(gecelik)) File.Copy(gecelik, GunlukYolu(), true);
+                var eskiGunluk = Path.Combine(Klasor(), "paygo-kopru-gunluk.json");
+                if (File.Exists(eskiGunluk)) File.Copy(eskiGunluk, GunlukYolu(), true);
                 // Settings are copied last and the old file is renamed only after that, so an
                 // interrupted takeover leaves the old file in place for a retry.
                 File.Copy(eski, Yol(), true);

@@ -132,11 +132,11 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             {
                 new DataContractJsonSerializer(typeof(T), Ayar).WriteObject(ms, nesne);
                 var metin = Encoding.UTF8.GetString(ms.ToArray());
-                var k = new StringBuilder(metin.Length);
+                var sb = new StringBuilder(metin.Length);
                 foreach (var c in metin)
-                    if (c > 127) k.Append("\\u").Append(((int)c).ToString("x4"));
-                    else k.Append(c);
-                return k.ToString();
+                    if (c > 127) sb.Append("\\u").Append(((int)c).ToString("x4"));
+                    else sb.Append(c);
+                return sb.ToString();
             }
         }
     }

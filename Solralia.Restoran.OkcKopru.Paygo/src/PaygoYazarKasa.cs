@@ -99,9 +99,9 @@ namespace Solralia.Restoran.OkcKopru.Paygo
                 if (Sayi(Gonder(Tags.Ping, new Members(), "Yazar kasa durumu (ping)", Zaman).EcrMode) is null or 2) return;
             }
 
-            var desen = new Members { EcrMode = "02" };
+            var istek = new Members { EcrMode = "02" };
             // The error text quotes the mode from the first ping, not from the ping after login.
-            Gonder(Tags.ChangeMode, desen, "Yazar kasa satış moduna alınamadı (mod " + p.EcrMode + ")", Zaman);
+            Gonder(Tags.ChangeMode, istek, "Yazar kasa satış moduna alınamadı (mod " + p.EcrMode + ")", Zaman);
             var durum = Gonder(Tags.Ping, new Members(), "Yazar kasa durumu (ping)", Zaman);
             // This throws only when a mode is reported and it is not 2. No mode at all is
             // accepted.
@@ -265,7 +265,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             // part-way. The step is named from that last reply.
             if (cevap.ResponsedTag != Tags.TransactionAck)
                 throw new KasaHatasi($"Satış yazar kasada yarım kaldı (son cevap {cevap.ResponsedTag}).", baglanti: true)
-                { Adim = Adim(cevap.ResponsedTag).Item1 };
+                { Adim = Adim(cevap.ResponsedTag).Adim };
             long? kalan = Kurus(cevap.RemainAmount);
             // A missing remaining amount counts as fully paid. Only a positive remainder fails the
             // close.
@@ -400,10 +400,10 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             // lines are skipped but still use up a number, which keeps codes tied to device
             // positions.
             var satirlar = YemekKartlari().Replace("\r", "").Split('\n');
-            var l = new List<(string, string)>();
+            var liste = new List<(string, string)>();
             for (int i = 1; i < satirlar.Length; i++)
-                if (satirlar[i].Trim().Length > 0) l.Add(((i + 7).ToString("00"), satirlar[i].Trim()));
-            return l;
+                if (satirlar[i].Trim().Length > 0) liste.Add(((i + 7).ToString("00"), satirlar[i].Trim()));
+            return liste;
         }
 
         /// <summary>Açık fişi yazar kasada iptal eder (ödeme alınmamış olmalı).</summary>
@@ -538,16 +538,16 @@ namespace Solralia.Restoran.OkcKopru.Paygo
                 // PayGo number itself.
                 throw new KasaHatasi($"{ne}: {Aciklama(k)} (PayGo {k}).", baglanti: k is 65 or 67, kod: k);
             }
-            if (Sayi(cevap.groupDF6F.ErrRespCode) is { } eh)
+            if (Sayi(cevap.groupDF6F.ErrRespCode) is { } hataKodu)
             {
-                switch (eh)
+                switch (hataKodu)
                 {
                     case 0: return cevap;
                     case 1: throw new KasaHatasi("Yazar kasa cevap vermiyor: servis menüsü açıksa 29. SERVİS KONUMUNDAN ÇIK ile çıkın; ekranda mesaj varsa bir tuşa basın; cihaz ana menüdeyse bağlantı kopmuş, yeniden eşleme gerekiyor (Yazar Kasa → Eşle).", baglanti: false, kod: 1001);
                     case 30: throw new KasaHatasi("Yazar kasa bağlantısı koptu: yeniden eşleme gerekiyor (Yazar Kasa → Eşle).", baglanti: false, kod: 1030);
                     // DF6F codes are moved up by 1000 so they do not clash with PayGo codes in
                     // Kod, for example 30 becomes 1030.
-                    default: throw new KasaHatasi($"{ne}: yazar kasa GMP3 hatası {cevap.groupDF6F.ErrRespCode}.", baglanti: false, kod: 1000 + eh);
+                    default: throw new KasaHatasi($"{ne}: yazar kasa GMP3 hatası {cevap.groupDF6F.ErrRespCode}.", baglanti: false, kod: 1000 + hataKodu);
                 }
             }
             // A reply with neither error field is treated as no reply at all. The library return
@@ -647,14 +647,14 @@ namespace Solralia.Restoran.OkcKopru.Paygo
         /// <summary>Kalem adını en çok <see cref="AdBayt"/> UTF-8 bayta kırpar.</summary>
         private static string Kirp(string ad)
         {
-            var sb = new StringBuilder(); var uzun = 0;
+            var sb = new StringBuilder(); var bayt = 0;
             foreach (var harf in ad)
             {
                 // Bytes are counted one char at a time, and the loop stops at the first char that
                 // would go past the limit. It never cuts in the middle of a letter.
                 var b = Encoding.UTF8.GetByteCount(harf.ToString());
-                if (uzun + b > AdBayt) break;
-                sb.Append(harf); uzun += b;
+                if (bayt + b > AdBayt) break;
+                sb.Append(harf); bayt += b;
             }
             return sb.ToString();
         }

@@ -148,7 +148,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
 
         static bool Baglan(NamedPipeClientStream kanal)
         {
-            int basLimiti = 0;
+            int acilis = 0;
             // Connection attempts stop after five minutes of wall-clock time, whatever the number
             // of retries.
             var son = DateTime.Now + TimeSpan.FromMinutes(5);
@@ -158,7 +158,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
                 {
                     // The server is started at most twice; a third time it is found not running,
                     // the method gives up instead of starting it again.
-                    if (basLimiti++ == 2) return false;
+                    if (acilis++ == 2) return false;
                     Baslat();
                 }
                 // Each connect waits up to 2 seconds, then 200 ms pause, so a loop without a

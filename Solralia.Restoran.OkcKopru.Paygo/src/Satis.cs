@@ -76,16 +76,16 @@ namespace Solralia.Restoran.OkcKopru.Paygo
                             return Sonuc.Bilinmiyor($"{neden.TrimEnd('.')}; yazar kasadaki açık fişte ödeme alınmış ({belge.Ham}). Cihazda kontrol edin.");
                         bosluk = 0;
 
-                        var (toplam, masraf, cur) = _kasa.AraToplamFis();
+                        var (toplam, acikZ, acikFis) = _kasa.AraToplamFis();
                         // Payment resumes only when the subtotal matches the sale exactly. A lower
                         // subtotal can mean lines are still being printed after the paper change,
                         // so polling continues.
                         if (toplam == job.TutarKurus)
                         {
-                            var fis = cur ?? belge.Fis;
+                            var fis = acikFis ?? belge.Fis;
                             if (fis == null)
                                 return Iptal($"{neden.TrimEnd('.')}; kâğıt takılınca yazar kasadaki fişin numarası alınamadı");
-                            kayit.Z = masraf ?? kayit.Z;
+                            kayit.Z = acikZ ?? kayit.Z;
                             kayit.Fis = fis;
                             kayit.Not = null;
                             _gunluk.Yaz(kayit);
@@ -155,7 +155,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             // Only a missing journal record yields "none". Every other path is checked against the
             // device first.
             if (kayit == null) return Sonuc.Yok();
-            if (kayit.Asama == "bitti")
+            if (kayit.Asama == Kayit.Bitti)
             {
                 var bitti = kayit.Sonuc;
                 // A stored final "hata" result is reported as "none" carrying its message, because
@@ -186,7 +186,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
         {
             // Any stage other than "bitiriliyor" means payment was never sent, so the sale is
             // closed as unpaid instead of being counted as issued.
-            if (kayit.Asama != "bitiriliyor")
+            if (kayit.Asama != Kayit.Bitiriliyor)
                 // Fiş hiç açılmamış: bunu "kesildi" sanıp muhasebede satış saymayız.
                 return OdemesizKapat(kayit, "Satış yazar kasada yarım kalmıştı");
 
@@ -200,13 +200,13 @@ namespace Solralia.Restoran.OkcKopru.Paygo
         /// Port da oturumluk olduğundan her iş için önce bağlanılır.
         /// Bağlantı kurulamazsa ödeme gitmediği kesin değil: bilinmiyor sayılır, asla hata.
         /// </summary>
-        private Sonuc Baglanip(Func<Sonuc> is_, string not = null)
+        private Sonuc Baglanip(Func<Sonuc> islem, string not = null)
         {
             // A failed connect cannot prove that payment did not reach the device, so it returns
             // unknown and never an error.
             try { _kasa.Baglan(); }
             catch (KasaHatasi h) { return Sonuc.Bilinmiyor(not ?? h.Message); }
-            return is_();
+            return islem();
         }
 
         /// <summary>Fişin yazar kasadaki gerçek durumuna bakılır: iptal edilmişse hata, değilse bilinmiyor.</summary>
@@ -370,7 +370,7 @@ namespace Solralia.Restoran.OkcKopru.Paygo
             // next time.
             if (sonuc.Kesin)
             {
-                kayit.Asama = "bitti";
+                kayit.Asama = Kayit.Bitti;
                 kayit.Sonuc = sonuc;
                 _gunluk.Yaz(kayit);
             }
@@ -388,8 +388,8 @@ namespace Solralia.Restoran.OkcKopru.Paygo
                     (Tipler[job.OdemeTipi], job.TutarKurus, null, null),
                 };
             return job.Odemeler
-                .Select(o => (Tipler[o.Tip], o.TutarKurus, o.Ad, (string)null))
-                .OrderBy(o => o.Item1 == OdemeTipi.Nakit || o.Item1 == OdemeTipi.Kart ? 0 : 1)
+                .Select(o => (Tip: Tipler[o.Tip], o.TutarKurus, o.Ad, Kod: (string)null))
+                .OrderBy(o => o.Tip == OdemeTipi.Nakit || o.Tip == OdemeTipi.Kart ? 0 : 1)
                 .ToList();
         }
 
@@ -468,9 +468,9 @@ namespace Solralia.Restoran.OkcKopru.Paygo
         private TimeSpan Kalan(DateTime bitis) => (bitis - _saat.Simdi) is var t && t <= TimeSpan.FromSeconds(10) ? TimeSpan.FromSeconds(10) : t;
 
         /// <summary>Hedef uygulama geç kapanmış olabilir: bağlantı hatası işi düşürmez, bir sonraki turda tekrar denenir</summary>
-        private static void Dene(Action is_)
+        private static void Dene(Action islem)
         {
-            try { is_(); }
+            try { islem(); }
             catch (KasaHatasi) { /* yeniden denenir */ }
         }
     }

@@ -157,12 +157,12 @@ namespace PCPOSOKC
                     _fis.Satirlar.Add("*** FİŞ İPTAL ***");
                     return Kapat(ref c);
                 case Tags.Transaction:
-                    var h2 = Ac(i, ref c);
-                    if (h2 == 0) h2 = Isle(Tags.BeginReceiptBatch, i, ref c);
-                    if (h2 == 0) h2 = Ode(i, ref c);
-                    if (h2 == 0) h2 = Kapat(ref c);
-                    if (h2 == 0) c.ResponsedTag = Tags.TransactionAck;
-                    return h2;
+                    var hata = Ac(i, ref c);
+                    if (hata == 0) hata = Isle(Tags.BeginReceiptBatch, i, ref c);
+                    if (hata == 0) hata = Ode(i, ref c);
+                    if (hata == 0) hata = Kapat(ref c);
+                    if (hata == 0) c.ResponsedTag = Tags.TransactionAck;
+                    return hata;
                 case Tags.ReportFiscal:
                     if (_mod != "03") return 3;
                     var z = i.ReportType == "200000";
